@@ -1,0 +1,11 @@
+namespace RemotingRedirectionProvider
+{
+    public class PingConnectionManager : ListenerConnection
+    {
+        public PingConnectionManager(int intendedListeners)
+            : base(intendedListeners)
+        {
+            
+        }
+    }
+}
