@@ -28,8 +28,8 @@ namespace C5XALDataConnection
 		private const string OUTPUTFILE = "Output.txt";
 		private const string C5GUI = "C5W32";
 		private const string C5CONSOLE = "C5W32C";
-		private const string TABLENAME = "Record";
-		private const string DATASETNAME = "DataSet";
+		internal const string TABLENAME = "Record";
+		internal const string DATASETNAME = "DataSet";
 		// 10 seconds
 		private const int C5EXECUTION_TIMEOUT = 10000;
 

@@ -16,6 +16,8 @@ namespace C5XALDataConnection
         public const string EndpointPlingPair =
             @"(?<=^"").*(?=""$)";
 		private FileInfo dataFile;
+		private string splitter;
+		private string endpointPlingPair;
 
 		private int numOfColumns;
 		private DataTable table;
@@ -31,8 +33,15 @@ namespace C5XALDataConnection
         private readonly ILog log = BrabenoLog.Instance.Log("C5XALDataConnection");
 		
 		public TableHelper(string dataFile, string tableName)
+			: this(dataFile, tableName, Splitter, EndpointPlingPair)
+		{
+		}
+
+		public TableHelper(string dataFile, string tableName, string splitter, string endpointPlingPair)
 		{
 			this.dataFile = new FileInfo(dataFile);
+			this.splitter = splitter;
+			this.endpointPlingPair = endpointPlingPair;
 			table = new DataTable(tableName);
 			try
 			{
@@ -66,11 +75,11 @@ namespace C5XALDataConnection
 			RegexOptions rgxOption =
 				RegexOptions.Singleline;
 			Regex rgx = 
-				new Regex(Splitter, rgxOption);
+				new Regex(splitter, rgxOption);
 
 			// Regex to filter the enclosing '"'
 			Regex rgx2 =
-				new Regex(EndpointPlingPair);
+				new Regex(endpointPlingPair);
 			#endregion
 			
 			using (StreamReader reader = new StreamReader(dataFile.FullName, Encoding.Default))

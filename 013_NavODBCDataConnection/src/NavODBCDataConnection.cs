@@ -13,6 +13,7 @@ using System.Collections.Specialized;
 using log4net;
 
 using DataConnectionManager;
+using IDataConnection = DataConnectionManager.IDataConnection;
 
 using LogHelper;
 

@@ -15,6 +15,7 @@ using log4net.Repository;
 using log4net.Repository.Hierarchy;
 
 using DataConnectionManager;
+using IDataConnection = DataConnectionManager.IDataConnection;
 
 using LogHelper;
 
