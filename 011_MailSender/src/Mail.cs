@@ -117,6 +117,7 @@ namespace MailSender
 			client.Port = _port;
 			client.Host = _host;
 			client.EnableSsl = _enableSSL;
+			client.Send(mail);
            
         }
         /// <summary>
@@ -166,6 +167,7 @@ namespace MailSender
             client.Port = _port;
             client.Host = _host;
             client.EnableSsl = _enableSSL;
+            client.Send(mail);
 
         }
 
@@ -210,6 +212,7 @@ namespace MailSender
             client.Port = _port;
             client.Host = _host;
             client.EnableSsl = _enableSSL;
+            client.Send(mail);
         }
 
         /// <summary>
@@ -253,6 +256,7 @@ namespace MailSender
             client.Port = _port;
             client.Host = _host;
             client.EnableSsl = _enableSSL;
+            client.Send(mail);
         }
 
         /// <summary>
@@ -293,6 +297,7 @@ namespace MailSender
             // The callback receives the AsyncCompletedEventArgs typed as EventArgs and must cast
             // it to read Error or Cancelled.
             client.SendCompleted += new SendCompletedEventHandler(callback.Invoke);
+            client.SendAsync(mail, null);
         }
 
         /// <summary>
@@ -326,6 +331,7 @@ namespace MailSender
             // A null callback throws NullReferenceException here, because Invoke is bound on the
             // callback reference.
             client.SendCompleted += new SendCompletedEventHandler(callback.Invoke);
+            client.SendAsync(mail, null);
         }
     
     }
