@@ -148,6 +148,17 @@ public class LogTests
     }
 
     [Fact]
+    public void PackageLogJoinsTheLogAndItsRolls()
+    {
+        log4net.LogManager.GetLogger("LogTests").Info("package log line");
+        System.IO.File.WriteAllText(Path.Combine(baseFolder, "log.txt.1"), "package roll\n");
+
+        string all = CommModHelpers.PackageLog.GetLog(true);
+        System.IO.File.Delete(Path.Combine(baseFolder, "log.txt.1"));
+        Assert.Matches(new Regex("LOG 1[* ]+\npackage roll\n.*LOG 0[* ]+\n.*package log line", RegexOptions.Singleline), all);
+    }
+
+    [Fact]
     public void RollingPatternFileAppenderRollsIntoItsBackupsOrDeletes()
     {
         string folder = Path.Combine(baseFolder, "rolling");

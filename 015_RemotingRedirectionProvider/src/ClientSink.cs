@@ -92,7 +92,14 @@ namespace RemotingRedirectionProvider
         public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers,
                                          Stream stream)
         {
-            throw new NotSupportedException("Asynchronous processing is not supported.");
+            // One-way calls arrive here; ProcessMessage redirects them without waiting for a reply.
+            if (!RemotingServices.IsOneWay(((IMethodCallMessage)msg).MethodBase))
+            {
+                throw new NotSupportedException("Asynchronous processing is not supported.");
+            }
+            ITransportHeaders responseHeaders;
+            Stream responseStream;
+            ProcessMessage(msg, headers, stream, out responseHeaders, out responseStream);
         }
 
         public void AsyncProcessResponse(IClientResponseChannelSinkStack sinkStack, object state, ITransportHeaders headers,

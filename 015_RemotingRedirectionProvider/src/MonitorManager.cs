@@ -123,14 +123,14 @@ namespace RemotingRedirectionProvider
                                                     {
                                                         try
                                                         {
-                                                            monitor.Ping();
+                                                            return monitor.Ping();
                                                         }
                                                         catch(Exception e)
                                                         {
                                                             if (log.IsDebugEnabled)
                                                                 log.Debug("PingDelegate caught exception: " + e.ToString());
                                                         }
-                                                        return;
+                                                        return false;
                                                     });
 
             FireAndForgetDelegateWrapper wrapper = new FireAndForgetDelegateWrapper();
@@ -197,7 +197,7 @@ namespace RemotingRedirectionProvider
             }
         }
 
-        private delegate void PingDelegate();
+        private delegate bool PingDelegate();
 
 
     }

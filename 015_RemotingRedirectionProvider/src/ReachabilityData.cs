@@ -102,7 +102,8 @@ namespace RemotingRedirectionProvider
 
             // This is where actual redirection occurs. This call blocks
             // until the Redirector answers.
-            this._redirectorProxy.RedirectRequest(msg, oneway, headers, requestStream, out responseHeaders,
+            // The call travels as a MethodCall, the serializable message that the Redirector reads.
+            this._redirectorProxy.RedirectRequest(new MethodCall(msg), oneway, headers, requestStream, out responseHeaders,
                                                  out responseStream);
 
         }   

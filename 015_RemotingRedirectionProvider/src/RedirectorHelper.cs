@@ -61,6 +61,7 @@ namespace RemotingRedirectionProvider
             // The queue exists from construction, but Log only accepts messages once StartLogger
             // has set isLogging.
             _logQueue = new SyncMessageQueue<MonitorEventArgs>();
+            StartLogger();
         }
 
         private bool disposed = false;
