@@ -212,6 +212,10 @@ namespace SecurityPolicyAssertions
                         // identifier can then be matched to the token without the token itself
                         // being sent.
                         endorsingToken.UnattachedReference = keyInfo;
+
+                        // The element holds no token itself; step into it so that the end tag
+                        // below closes it.
+                        reader.ReadStartElement();
                     }
                     else
                     {
