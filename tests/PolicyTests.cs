@@ -11,6 +11,7 @@ using Xunit;
 /// The username policy of the service's shipped wse3policyCache.config, run through its four
 /// filters as the client and the service run them.
 /// </summary>
+[Collection("PolicyFile")]
 public class PolicyTests
 {
     private static readonly FilterCreationContext context = new FilterCreationContext();

@@ -83,6 +83,7 @@ public class UploadAndDeleteTests
     }
 }
 
+[Collection("PolicyFile")]
 public class ConfigurationAndRestartTests
 {
     [Fact]
@@ -93,6 +94,7 @@ public class ConfigurationAndRestartTests
         string policyFile = Path.Combine(baseFolder, "wse3policyCache.config");
         string maintainerLog = Path.Combine(baseFolder, "AppMaintainerLog.txt");
         System.IO.File.Delete(maintainerLog);
+        string shippedPolicy = System.IO.File.ReadAllText(policyFile);
         System.IO.File.WriteAllText(policyFile, "<policies>old</policies>");
         BRABENOServices services = BRABENOServices.Instance;
 
@@ -104,6 +106,7 @@ public class ConfigurationAndRestartTests
         services.SetPolicyCacheFile("<policies>new</policies>", "DQS Test");
         Assert.Equal("<policies>new</policies>", services.GetPolicyCacheFile());
         Assert.Equal("<policies>old</policies>", System.IO.File.ReadAllText(policyFile + ".bak"));
+        System.IO.File.WriteAllText(policyFile, shippedPolicy);
         services.RestartService("DQS Test", 5);
         services.UpdateService("DQS Test", "Updates");
 
