@@ -11,7 +11,7 @@ using Xunit;
 /// The username policy of the service's shipped wse3policyCache.config, run through its four
 /// filters as the client and the service run them.
 /// </summary>
-[Collection("PolicyFile")]
+[Collection("ServiceFolder")]
 public class PolicyTests
 {
     private static readonly FilterCreationContext context = new FilterCreationContext();
@@ -52,7 +52,7 @@ public class PolicyTests
         XmlNamespaceManager ns = Namespaces(request);
         XmlElement token = (XmlElement)Assert.Single(request.SelectNodes("//wsse:Security/wsse:UsernameToken", ns));
         Assert.EndsWith("#PasswordDigest", ((XmlElement)token.SelectSingleNode("wsse:Password", ns)).GetAttribute("Type"));
-        Assert.DoesNotContain("dqs_password", request.OuterXml);
+        Assert.DoesNotContain("dqs_secret", request.OuterXml);
         Assert.Equal("DataQueryServiceEndorsingToken", request.SelectSingleNode("//wsse:Security/*[local-name()='EncryptedData']//wsse:KeyIdentifier", ns).InnerText);
 
         SoapEnvelope atService = AtService(request.OuterXml);
@@ -81,7 +81,7 @@ public class PolicyTests
 
         SoapEnvelope plain = AtService(SecuredRequest(assertion).OuterXml);
         token = plain.SelectSingleNode("//wsse:UsernameToken", Namespaces(plain));
-        token.ParentNode.ReplaceChild(new UsernameToken("dqs", "dqs_password", PasswordOption.SendPlainText).GetXml(plain), token);
+        token.ParentNode.ReplaceChild(new UsernameToken("dqs", "dqs_secret", PasswordOption.SendPlainText).GetXml(plain), token);
         InvalidOperationException plainText = Assert.Throws<InvalidOperationException>(() => serviceInput.ProcessMessage(plain));
         Assert.Equal("Username token used in the UsernamePolicyAssertion must not contain a password or a hashed password.", plainText.Message);
     }

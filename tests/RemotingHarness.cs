@@ -18,9 +18,14 @@ using Xunit;
 public class RedirectorHostFixture : IDisposable
 {
     public const string Url = "tcp://127.0.0.1:9100/Redirector.rem";
-    private readonly Process host;
+    private Process host;
 
     public RedirectorHostFixture()
+    {
+        Start();
+    }
+
+    public void Start()
     {
         host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RedirectorHost.exe") + "\"")
         {
@@ -37,8 +42,11 @@ public class RedirectorHostFixture : IDisposable
 
     public void Dispose()
     {
-        host.Kill();
-        host.WaitForExit();
+        if (!host.HasExited)
+        {
+            host.Kill();
+            host.WaitForExit();
+        }
     }
 }
 

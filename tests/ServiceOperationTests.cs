@@ -83,7 +83,7 @@ public class UploadAndDeleteTests
     }
 }
 
-[Collection("PolicyFile")]
+[Collection("ServiceFolder")]
 public class ConfigurationAndRestartTests
 {
     [Fact]

@@ -29,7 +29,7 @@ namespace DataQueryService {
                 "-D " + delay; // TIME IN MILLISECONDS
                 
             // The executable is expected next to this assembly, in the application base directory.
-            Process.Start(AppDomain.CurrentDomain.BaseDirectory + @"\ApplicationMaintainer.exe", args);
+            Process.Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApplicationMaintainer.exe"), args);
 
             // Sleep for 3 seconds to give ApplicationMaintainer a chance to anchor.
             Thread.Sleep(3000);            

@@ -3,6 +3,8 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Messaging;
 
@@ -60,6 +62,8 @@ namespace RemotingSecurityProvider
 			.Select(nic => nic.GetPhysicalAddress().ToString())
 			.FirstOrDefault(address => address.Length > 0 && address.Trim('0').Length > 0) ?? string.Empty;
 
+		private static readonly SocketException refused = new SocketException((int)SocketError.ConnectionRefused);
+
 		private readonly IClientChannelSink _next;
 		private readonly string _username;
 		private readonly string _password;
@@ -87,7 +91,16 @@ namespace RemotingSecurityProvider
 			out ITransportHeaders responseHeaders, out Stream responseStream)
 		{
 			AddCredentials(requestHeaders);
-			_next.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
+			try
+			{
+				_next.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
+			}
+			catch (RemotingException ex) when (ex.InnerException == null && ex.Message == refused.Message)
+			{
+				// Mono's tcp channel reports a refused connection as a RemotingException carrying
+				// the socket's message; callers handle it as the SocketException it is.
+				throw new SocketException((int)SocketError.ConnectionRefused);
+			}
 		}
 
 		public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)
