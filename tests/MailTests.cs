@@ -13,18 +13,18 @@ using MailSender;
 using Xunit;
 
 /// <summary>
-/// Mail as the service sends it, received by a loopback SMTP sink: Mono's SmtpClient does not
-/// read a pickup directory from system.net/mailSettings.
+/// A loopback SMTP server that keeps the messages it receives: Mono's SmtpClient does not read a
+/// pickup directory from system.net/mailSettings.
 /// </summary>
-public class MailTests
+public class SmtpSink
 {
-    private static readonly BlockingCollection<string> received = new BlockingCollection<string>();
-    private static readonly int port = StartSink();
+    private readonly BlockingCollection<string> received = new BlockingCollection<string>();
 
-    private static int StartSink()
+    public SmtpSink()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         new Thread(() =>
         {
             while (true)
@@ -52,8 +52,25 @@ public class MailTests
                 }
             }
         }) { IsBackground = true }.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
+
+    public int Port { get; private set; }
+
+    public string Received(int seconds = 10)
+    {
+        string message;
+        Assert.True(received.TryTake(out message, seconds * 1000));
+        return message;
+    }
+}
+
+/// <summary>
+/// Mail as the service sends it, received by a loopback SMTP sink.
+/// </summary>
+public class MailTests
+{
+    private static readonly SmtpSink sink = new SmtpSink();
+    private static readonly int port = sink.Port;
 
     private static string MailConfig(string defaults)
     {
@@ -67,9 +84,7 @@ public class MailTests
 
     private static string Received()
     {
-        string message;
-        Assert.True(received.TryTake(out message, 10000));
-        return message;
+        return sink.Received();
     }
 
     private static void AssertHeader(string message, string header, string expected)
