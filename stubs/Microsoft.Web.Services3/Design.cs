@@ -175,14 +175,14 @@ namespace Microsoft.Web.Services3.Design
     }
 
     /// <summary>
-    /// Base of the filters that write the security header of an outgoing message.
+    /// Base of the security filters: the assertion they work for and its settings.
     /// </summary>
-    public abstract class SendSecurityFilter : SoapFilter
+    public abstract class SecurityFilter : SoapFilter
     {
-        private readonly SecurityPolicyAssertion _assertion;
-        private readonly bool _client;
+        protected readonly SecurityPolicyAssertion _assertion;
+        protected readonly bool _client;
 
-        protected SendSecurityFilter(SecurityPolicyAssertion assertion, bool client)
+        protected SecurityFilter(SecurityPolicyAssertion assertion, bool client)
         {
             if (assertion == null)
             {
@@ -210,6 +210,17 @@ namespace Microsoft.Web.Services3.Design
         public string GetServiceActor(string soapNamespace)
         {
             return _assertion.ServiceActor;
+        }
+
+    }
+
+    /// <summary>
+    /// Base of the filters that write the security header of an outgoing message.
+    /// </summary>
+    public abstract class SendSecurityFilter : SecurityFilter
+    {
+        protected SendSecurityFilter(SecurityPolicyAssertion assertion, bool client) : base(assertion, client)
+        {
         }
 
         public abstract void SecureMessage(SoapEnvelope envelope, Microsoft.Web.Services3.Security.Security security, MessageProtectionRequirements requirements);
@@ -237,39 +248,10 @@ namespace Microsoft.Web.Services3.Design
     /// tokens are authenticated by the configured manager, references by key identifier are
     /// resolved against the filter's unattached tokens, then the assertion validates.
     /// </summary>
-    public abstract class ReceiveSecurityFilter : SoapFilter
+    public abstract class ReceiveSecurityFilter : SecurityFilter
     {
-        private readonly SecurityPolicyAssertion _assertion;
-        private readonly bool _client;
-
-        protected ReceiveSecurityFilter(SecurityPolicyAssertion assertion, bool client)
+        protected ReceiveSecurityFilter(SecurityPolicyAssertion assertion, bool client) : base(assertion, client)
         {
-            if (assertion == null)
-            {
-                throw new ArgumentNullException("assertion");
-            }
-            _assertion = assertion;
-            _client = client;
-        }
-
-        public bool RequireDerivedKeys
-        {
-            get { return _assertion.RequireDerivedKeys; }
-        }
-
-        public bool RequireSignatureConfirmation
-        {
-            get { return _assertion.RequireSignatureConfirmation; }
-        }
-
-        public MessageProtectionOrder MessageProtectionOrder
-        {
-            get { return _assertion.MessageProtectionOrder; }
-        }
-
-        public string GetServiceActor(string soapNamespace)
-        {
-            return _assertion.ServiceActor;
         }
 
         internal abstract IEnumerable<SecurityToken> UnattachedTokens(SoapContext context);
