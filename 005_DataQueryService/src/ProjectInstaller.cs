@@ -120,8 +120,9 @@ namespace DataQueryService {
             }
 
             string targetDir = "";
-            // Without an assembly path the target directory stays empty.
-            if ((!String.IsNullOrEmpty(Context.Parameters["assemblypath"]))) {
+            // Without an assembly path the target directory stays empty. Mono's installutil sets no
+            // Context, so there the files are the ones in the current folder.
+            if (Context != null && (!String.IsNullOrEmpty(Context.Parameters["assemblypath"]))) {
                 System.IO.FileInfo targetDirInfo = new System.IO.FileInfo(Context.Parameters["assemblypath"]);
                 targetDir = targetDirInfo.DirectoryName;
             }

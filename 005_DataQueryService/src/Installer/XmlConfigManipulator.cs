@@ -24,11 +24,11 @@ namespace DataQueryService.Installer
             n = config.GetChildNode(n, "sendDisconnectedMail");
             if (sendDisconnectedMail)
             {
-                config.SetValue(n, "true");
+                n.InnerText = "true";
             }
             else
             {
-                config.SetValue(n, "false");
+                n.InnerText = "false";
             }
         }
 
