@@ -12,22 +12,11 @@ using Xunit;
 
 /// <summary>
 /// The service's installer on the display that DISPLAY names (Xvfb), run in this process as
-/// installutil runs it, on a copy of the service's shipped configuration files; the dialogs are
-/// answered from another thread, as a user answers them.
+/// installutil runs it, in a copy of the service's build folder with its shipped configuration; the
+/// dialogs are answered from another thread, as a user answers them.
 /// </summary>
 public class InstallerTests
 {
-    private static string CopyShippedFiles()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "dqs-install-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        foreach (string name in new[] { "DataQueryService.exe.config", "wse3policyCache.config" })
-        {
-            File.Copy(Path.Combine(ServiceProcess.BuildFolder, name), Path.Combine(folder, name));
-        }
-        return folder;
-    }
-
     /// <summary>
     /// Waits for the dialog of type T to be shown, then fills it and presses a button on its thread.
     /// </summary>
@@ -78,7 +67,7 @@ public class InstallerTests
     [Fact]
     public void InstallWritesTheAnswersIntoBothFiles()
     {
-        string folder = CopyShippedFiles();
+        string folder = ServiceProcess.Copy(unchanged => { });
         Answer<EconomicSystemIntegrationSelecterDialog>(form =>
         {
             ((ComboBox)Find(form, "economicSystemComboBox")).SelectedItem = DatasourceTypes.C5;
@@ -96,6 +85,7 @@ public class InstallerTests
             ((Button)Find(form, "okButton")).PerformClick();
         });
         ProjectInstaller installer = new ProjectInstaller();
+        // Without a leading "/": Mono's InstallContext keeps it in the parameter's name.
         installer.Context = new InstallContext(null, new[] { "assemblypath=" + Path.Combine(folder, "DataQueryService.exe") });
         Install(installer);
 
@@ -130,7 +120,7 @@ public class InstallerTests
     [Fact]
     public void ManipulatorReadsAndWritesTheShippedFiles()
     {
-        string folder = CopyShippedFiles();
+        string folder = ServiceProcess.Copy(unchanged => { });
         string policy = Path.Combine(folder, "wse3policyCache.config");
         byte[] shippedPolicy = File.ReadAllBytes(policy);
         XmlConfigManipulator cm = new XmlConfigManipulator(folder);
