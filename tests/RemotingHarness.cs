@@ -25,9 +25,12 @@ public class RedirectorHostFixture : IDisposable
         Start();
     }
 
-    public void Start()
+    /// <summary>
+    /// Starts the host from the test's build folder, or from a folder that holds a copy of it.
+    /// </summary>
+    public void Start(string folder = null)
     {
-        host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RedirectorHost.exe") + "\"")
+        host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(folder ?? AppDomain.CurrentDomain.BaseDirectory, "RedirectorHost.exe") + "\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -166,6 +169,31 @@ public class Agent : MarshalByRefObject
     {
         ServerSinkProvider.StartWaitRedirectedMsg(null, false, delegate { });
         return WaitFor(() => Redirector.GetBRABENOClientStatistics().ListenerThreads == 1 && Redirector.GetBRABENOClientStatistics().PingThreads == 1);
+    }
+
+    /// <summary>
+    /// Takes, on four threads and for as long as this process lives, the pings that the
+    /// Redirector queues for this user, and never answers them.
+    /// </summary>
+    public static object StealPings()
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        Redirector.GetNextPingRequest(1);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+        return null;
     }
 
     /// <summary>

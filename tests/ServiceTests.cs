@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
@@ -133,6 +134,51 @@ public class ServiceTests
             Assert.Equal("Fault: Security requirements in UsernamePolicyAssertion are not satisfied because the security header is not present in the incoming message.",
                 Client.RunIn(none, "UploadFile", upload));
             Assert.False(File.Exists(Path.Combine(service.Folder, name)));
+        }
+    }
+
+    [Fact]
+    public void ServiceThatTheRedirectorCannotPingMailsItsLog()
+    {
+        SmtpSink sink = new SmtpSink();
+        string folder = ServiceProcess.Copy(config =>
+        {
+            config.SelectSingleNode("//receiver/redirectorMonitoringInterval").InnerText = "2";
+            config.SelectSingleNode("//receiver/sendDisconnectedMail").InnerText = "true";
+            ((XmlElement)config.SelectSingleNode("//SmtpSettings/add[@key='port']")).SetAttribute("value", sink.Port.ToString());
+        });
+        // A host without client monitoring, so that only the service's own checks send pings.
+        string hostFolder = Path.Combine(Path.GetTempPath(), "dqs-host-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(hostFolder);
+        foreach (string file in Directory.GetFiles(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../examples/RedirectorHost/bin/Debug"))))
+        {
+            File.Copy(file, Path.Combine(hostFolder, Path.GetFileName(file)));
+        }
+        XmlDocument hostConfig = new XmlDocument();
+        hostConfig.Load(Path.Combine(hostFolder, "RedirectorHost.exe.config"));
+        ((XmlElement)hostConfig.SelectSingleNode("//add[@key='EnableClientMonitoring']")).SetAttribute("value", "false");
+        hostConfig.Save(Path.Combine(hostFolder, "RedirectorHost.exe.config"));
+        host.Dispose();
+        host.Start(hostFolder);
+        try
+        {
+            using (ServiceProcess service = new ServiceProcess(folder))
+            using (RemotingProcess thief = new RemotingProcess("dqs", "dqs_secret"))
+            {
+                Assert.True(service.Serving());
+                // A second login of the service's user takes the pings meant for the service, so
+                // the Redirector cannot ping the service although its listeners are connected.
+                thief.Run(Agent.StealPings);
+                string mail = sink.Received(90);
+                string body = Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\n\n") + 2).Replace("\n", "")));
+                Assert.StartsWith("I was for some reason unexpectedly disconnected from server.", body);
+                Assert.Contains("Service is running", body);
+            }
+        }
+        finally
+        {
+            host.Dispose();
+            host.Start();
         }
     }
 
