@@ -36,11 +36,6 @@ namespace Microsoft.Web.Services3
             get { return SoapNamespace; }
         }
 
-        public XmlElement Envelope
-        {
-            get { return DocumentElement; }
-        }
-
         public XmlElement Header
         {
             get { return Child("Header", true); }

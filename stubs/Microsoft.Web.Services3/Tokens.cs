@@ -122,11 +122,6 @@ namespace Microsoft.Web.Services3.Security.Tokens
 
         public string Nonce { get; private set; }
 
-        public DateTime Created
-        {
-            get { return DateTime.Parse(_created, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal); }
-        }
-
         private static string Text(XmlNode node)
         {
             return node == null ? null : node.InnerText;
