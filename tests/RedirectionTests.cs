@@ -34,6 +34,7 @@ public class RedirectionTests
         using (RemotingProcess requestor = new RemotingProcess("client", "client_secret"))
         {
             Assert.Equal("client", requestor.Run(() => Agent.EchoOf("dqs").Who(0)));
+            Assert.Equal(true, requestor.Run(() => Agent.EchoOf("dqs").Ping()));
             InvalidOperationException failed = Assert.Throws<InvalidOperationException>(() => requestor.Run(() => { Agent.EchoOf("dqs").Fail(); return null; }));
             Assert.Equal("Failed in the receiving process.", failed.Message);
 

@@ -79,8 +79,7 @@ public sealed class RemotingProcess : IDisposable
             + (otherMac ? "<provider type=\"OtherMacProvider, DataQueryService.Tests\" />" : "")
             + "</clientProviders><serverProviders>"
             + "<provider type=\"RemotingRedirectionProvider.ServerSinkProvider, RemotingRedirectionProvider\">"
-            + "<customProviderData redirectorURL=\"" + RedirectorHostFixture.Url + "\" connectionRetryInterval=\"10\""
-            + " pingrequestTimeoutInMinutes=\"10\" requestTimeoutInMinutes=\"10\" /></provider>"
+            + "<customProviderData redirectorURL=\"" + RedirectorHostFixture.Url + "\" connectionRetryInterval=\"10\" /></provider>"
             + "<formatter ref=\"binary\" typeFilterLevel=\"Full\" /></serverProviders></channel>"
             + "</channels></application></system.runtime.remoting></configuration>");
         domain = AppDomain.CreateDomain(user, null, new AppDomainSetup
@@ -258,6 +257,11 @@ public class Echo : MarshalByRefObject
     public void Fail()
     {
         throw new InvalidOperationException("Failed in the receiving process.");
+    }
+
+    public bool Ping()
+    {
+        return true;
     }
 
     [OneWay]

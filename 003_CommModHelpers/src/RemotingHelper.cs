@@ -87,7 +87,7 @@ namespace CommModHelpers
             BinaryFormatter formatter = CreateBinaryFormatter(false, bStrictBinding);
             formatter.FilterLevel = securityLevel;
             UriHeaderHandler uriHandler = new UriHeaderHandler(objectUri);
-            return (IMessage)formatter.UnsafeDeserialize(inputStream,
+            return (IMessage)formatter.Deserialize(inputStream,
                 new HeaderHandler(uriHandler.HeaderHandler));
         }
 
@@ -100,7 +100,7 @@ namespace CommModHelpers
         public static IMessage DeserializeBinaryResponseMessage(Stream inputStream, IMethodCallMessage reqMsg, bool bStrictBinding)
         {
             BinaryFormatter formatter = CreateBinaryFormatter(false, bStrictBinding);
-            return (IMessage)formatter.UnsafeDeserializeMethodResponse(inputStream, null, reqMsg);
+            return (IMessage)formatter.DeserializeMethodResponse(inputStream, null, reqMsg);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace RemotingRedirectionProvider
             }
 
             _requestListenerTimeoutInMinutes = double.Parse(System.Configuration.ConfigurationManager.AppSettings["RequestListenerTimeoutInMinutes"]);
-            _pingMessageTimeoutInMinutes = double.Parse(System.Configuration.ConfigurationManager.AppSettings["PingMessageTimeoutInSeconds"]);
+            _pingMessageTimeoutInMinutes = TimeSpan.FromSeconds(double.Parse(System.Configuration.ConfigurationManager.AppSettings["PingMessageTimeoutInSeconds"])).TotalMinutes;
             _requestMessageTimeoutInMinutes = double.Parse(System.Configuration.ConfigurationManager.AppSettings["RequestMessageTimeoutInMinutes"]);
 
             if (TimeSpan.FromSeconds(_pingListenerTimeoutInSeconds).TotalMinutes > _pingMessageTimeoutInMinutes)
@@ -574,7 +574,7 @@ namespace RemotingRedirectionProvider
                     if (!oneway)
                     {
                         var timeOutInSeconds = Convert.ToInt32(TimeSpan.FromMinutes(_requestListenerTimeoutInMinutes).TotalSeconds);
-                        response = client.ResponseQueue.DequeueById(request.Id, timeOutInSeconds);
+                        response = response ?? client.ResponseQueue.DequeueById(request.Id, timeOutInSeconds);
 
                         log_msg = string.Format("Response received from Client \"{0}\". Returning response to requestor \"{1}\"", remoteClientId, loggedInUser);
                         if (log.IsDebugEnabled) { log.Debug(log_msg); }

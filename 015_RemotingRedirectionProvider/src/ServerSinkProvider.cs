@@ -39,8 +39,8 @@ namespace RemotingRedirectionProvider
         private static readonly object _syncroot = new object();
         private static int _lastErrorCode = 0;
 		private static IRedirector _redirectorProxy;
-        private static double _pingrequestTimeoutInMinutes;
-        private static double _requestTimeoutInMinutes;
+        private static double _pingrequestTimeoutInMinutes = 10;
+        private static double _requestTimeoutInMinutes = 10;
 
 		private IServerChannelSinkProvider _nextProvider;
 		private static string _redirectorUrl;
@@ -365,7 +365,7 @@ namespace RemotingRedirectionProvider
 					{
 						while (true)
 						{
-							if (PingServer(ConnectionRetryInterval - 5))
+							if (PingServer(ConnectionRetryInterval > 5 ? ConnectionRetryInterval - 5 : ConnectionRetryInterval))
 							{
 								if (log.IsDebugEnabled)
 								{
@@ -496,7 +496,7 @@ namespace RemotingRedirectionProvider
 						}
 					}
 					if (log.IsErrorEnabled) log.Error("An error occurred getting next request", e);
-					throw;
+					throw e;
 				}
 			};
 
@@ -532,7 +532,7 @@ namespace RemotingRedirectionProvider
                         }
                     }
                     if (log.IsErrorEnabled) log.Error("An error occurred getting next ping request", e);
-                    throw;
+                    throw e;
                 }
             };
 

@@ -117,6 +117,7 @@ namespace SoapRemotingRedirector
 			}
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public void RegisterBRABENOMsgReceiver(BRABENOMsgReceiver instance)
 		{
 			if (log.IsDebugEnabled)
@@ -134,6 +135,7 @@ namespace SoapRemotingRedirector
 			}	
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public void RegisterMessageProcessor(IMessageProcessor messageProcessor)
 		{
 			// A receiver that already exists is updated immediately. The processor is also kept

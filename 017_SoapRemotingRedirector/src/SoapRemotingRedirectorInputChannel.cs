@@ -147,8 +147,8 @@ namespace SoapRemotingRedirector
 		{
 			ILog log = BrabenoLog.Instance.Log();
 			// This takes the reply whose Id equals the request's MessageID from the shared
-			// response queue.
-			SoapEnvelope envelope = ((GenericSyncQueue<SoapEnvelopeWrapper>)_transport.ResponseQueue).DequeueById(messageId).Envelope;
+			// response queue, waiting at most the timeout.
+			SoapEnvelope envelope = ((GenericSyncQueue<SoapEnvelopeWrapper>)_transport.ResponseQueue).DequeueById(messageId, Convert.ToInt32(timeout.TotalSeconds)).Envelope;
 
 			if (envelope == null)
 				throw new Exception("Envelope dequeued was null.");
