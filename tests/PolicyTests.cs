@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Microsoft.Web.Services3;
 using Microsoft.Web.Services3.Design;
@@ -65,6 +67,40 @@ public class PolicyTests
     }
 
     [Fact]
+    public void AssertionWrittenWithWriteXmlIsReadBackUnderItsRegisteredName()
+    {
+        PolicyAssertion assertion = Assertion();
+        Dictionary<string, Type> extensions = assertion.GetExtensions().ToDictionary(e => e.Key, e => e.Value);
+        extensions.Add("username", typeof(UsernameTokenProvider));
+        string written = Xml(assertion);
+        XmlReader reader = XmlReader.Create(new StringReader(written));
+        reader.MoveToContent();
+        PolicyAssertion read = (PolicyAssertion)Activator.CreateInstance(extensions[reader.Name]);
+        read.ReadXml(reader, extensions);
+        Assert.Equal(written, Xml(read));
+    }
+
+    private static string Xml(PolicyAssertion assertion)
+    {
+        StringWriter text = new StringWriter();
+        using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+        {
+            assertion.WriteXml(writer);
+        }
+        return text.ToString();
+    }
+
+    [Fact]
+    public void ServiceSignsItsReplyWithTheServiceTokenWhereOneIsConfigured()
+    {
+        PolicyAssertion assertion = Assertion(Variant("serviceToken", "dqsService"));
+        SoapEnvelope reply = AtService(SecuredRequest(assertion).OuterXml);
+        assertion.CreateServiceInputFilter(context).ProcessMessage(reply);
+        assertion.CreateServiceOutputFilter(context).ProcessMessage(reply);
+        Assert.Equal("dqsService", reply.SelectSingleNode("//wsse:Security/wsse:UsernameToken/wsse:Username", Namespaces(reply)).InnerText);
+    }
+
+    [Fact]
     public void ServiceRefusesMissingDuplicateAndPlainTextTokens()
     {
         PolicyAssertion assertion = Assertion();
@@ -99,15 +135,21 @@ public class PolicyTests
     }
 
     /// <summary>
-    /// A copy of the shipped policy file with one change: an attribute set or removed, or, for
-    /// "password", the client token given under an element name no extension registers.
+    /// A copy of the shipped policy file with one change: an attribute set or removed, for
+    /// "serviceToken" a service token of that user, or, for "password", the client token given
+    /// under an element name no extension registers.
     /// </summary>
     private static string Variant(string attribute, string value)
     {
         XmlDocument policy = new XmlDocument();
         policy.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wse3policyCache.config"));
         XmlElement assertion = (XmlElement)policy.SelectSingleNode("//usernameSecurity");
-        if (attribute == "password")
+        if (attribute == "serviceToken")
+        {
+            XmlElement token = (XmlElement)assertion.InsertAfter(policy.CreateElement("serviceToken"), assertion.SelectSingleNode("clientToken"));
+            token.InnerXml = "<username username=\"" + value + "\" password=\"service_secret\" />";
+        }
+        else if (attribute == "password")
         {
             XmlElement token = (XmlElement)assertion.SelectSingleNode("clientToken/username");
             token.ParentNode.ReplaceChild(policy.CreateElement("password"), token);

@@ -27,9 +27,8 @@ namespace KnownRemObjects
 			_receiver = receiver;
 			_requestor = requestor;
 			_eventMessage = eventMessage;
-			// Local time, stamped once at construction; hh is a 12-hour clock with no AM/PM
-			// marker, so 02.05.09 stands for both 2 and 14 o'clock.
-			_dateTimeString = DateTime.Now.ToString( "dd-MM-yy hh.mm.ss" );
+			// Local time, stamped once at construction, on a 24-hour clock.
+			_dateTimeString = DateTime.Now.ToString( "dd-MM-yy HH.mm.ss" );
 		}
 
 		/// <summary>

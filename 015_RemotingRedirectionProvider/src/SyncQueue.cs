@@ -35,7 +35,7 @@ namespace RemotingRedirectionProvider
         /// <param name="obj">obj to be Queue.</param>
         public override void Enqueue(object obj)
         {
-            base.Enqueue(obj);
+            lock (SyncRoot) base.Enqueue(obj);
             sem.Release();
         }
 
@@ -50,7 +50,9 @@ namespace RemotingRedirectionProvider
             // Acquire must come before the base dequeue, so a caller waits until an item has been
             // enqueued.
             sem.Acquire();
-            return base.Dequeue();
+            // A caller that got past the check above as disposal ended hands its release on.
+            if (_markedForDisposal) { sem.Release(); return null; }
+            lock (SyncRoot) return base.Dequeue();
         }
 
         //Release all the threads that are waiting on this queue
@@ -60,7 +62,7 @@ namespace RemotingRedirectionProvider
             // the count reaches -1.
             while (sem.CurrentCount != -1)
             {
-                base.Enqueue(new Object());
+                lock (SyncRoot) base.Enqueue(new Object());
                 sem.Release();
                 // The pause lets a woken waiter take its dummy item before the count is checked
                 // again.

@@ -67,7 +67,7 @@ namespace SecurityPolicyAssertions
             // The provider extensions are appended after this assertion's own entry, so the nested
             // provider element names can be resolved when the policy is read back. No attempt is
             // made to remove duplicate names.
-            extensions.Add(new KeyValuePair<string, Type>("usernamePolicySecurity", this.GetType()));
+            extensions.Add(new KeyValuePair<string, Type>("usernameSecurity", this.GetType()));
      
             if (clientUsernameTokenProvider != null)
             {
@@ -101,7 +101,7 @@ namespace SecurityPolicyAssertions
         /// Reads the attributes on the current node on the reader.
         /// </summary>
         /// <param name="reader">
-        /// An <see cref="XmlReader"/> positioned on a <c>usernamePolicySecurity</c> node.
+        /// An <see cref="XmlReader"/> positioned on a <c>usernameSecurity</c> node.
         /// </param>
         /// <exception cref="ArgumentNullException">
         /// One of the parameters is null.
@@ -227,7 +227,7 @@ namespace SecurityPolicyAssertions
                     
                         reader.ReadStartElement();
     
-                        if (reader.MoveToContent() != XmlNodeType.Element && reader.Name != "wsse:UsernameToken")
+                        if (reader.MoveToContent() != XmlNodeType.Element || reader.Name != "wsse:UsernameToken")
                             throw new XmlException("A UsernameToken was expected in the <token> element");
                     
                         // ReadNode consumes the whole token element, including its subtree, and
@@ -276,9 +276,9 @@ namespace SecurityPolicyAssertions
             if (writer == null)
                 throw new ArgumentNullException("writer");
 
-            // Provider children are written as clientToken and then serviceToken, followed by the
-            // base elements, which is the order ReadXml reads them in.
-            writer.WriteStartElement("usernamePolicySecurity");
+            // Provider children are written as clientToken and then serviceToken, then the
+            // endorsing token, followed by the base elements, which is the order ReadXml reads them in.
+            writer.WriteStartElement("usernameSecurity");
  
             base.WriteAttributes(writer);
      
@@ -295,6 +295,18 @@ namespace SecurityPolicyAssertions
             {
                 writer.WriteStartElement("serviceToken");
                 serviceUsernameTokenProvider.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+
+            // The endorsing token is written inline, in the <token> element that ReadXml reads
+            if (endorsingToken != null)
+            {
+                writer.WriteStartElement("endorsingSecurityToken");
+                foreach (KeyInfoClause clause in endorsingToken.UnattachedReference)
+                    writer.WriteAttributeString("keyidentifier", ((SecurityTokenReference)clause).KeyIdentifier.Value);
+                writer.WriteStartElement("token");
+                endorsingToken.GetXml(new XmlDocument()).WriteTo(writer);
+                writer.WriteEndElement();
                 writer.WriteEndElement();
             }
      
@@ -819,10 +831,10 @@ namespace SecurityPolicyAssertions
             public ServiceOutputFilter(UsernamePolicyAssertion assertion) : base(assertion)
             {
 				// As on the client, the provider must be a UsernameTokenProvider for the cast and
-				// the property reads to work.
-				if (assertion.clientUsernameTokenProvider != null)
+				// the property reads to work. The service token is used where one is configured.
+				if ((assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider) != null)
 				{ 
-					UsernameTokenProvider clientTokenProvider = assertion.clientUsernameTokenProvider as UsernameTokenProvider;
+					UsernameTokenProvider clientTokenProvider = (assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider) as UsernameTokenProvider;
 					UsernameToken upToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
 
 					this.upClientToken = upToken;
