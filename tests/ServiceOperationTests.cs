@@ -39,6 +39,23 @@ public class DownloadTests
         Assert.Equal(content, downloaded.ToArray());
         Assert.Throws<InvalidOperationException>(() => services.DownloadChunk(new FileInfoObject { fileName = "result.bin", offset = 2501, bufferSize = 1000 }, queryDataPath));
     }
+
+    [Fact]
+    public void NamesOutsideTheQueryDataFolderAreRefused()
+    {
+        string queryDataPath = Path.Combine(Path.GetTempPath(), "dqs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(queryDataPath);
+        File.WriteAllText(queryDataPath + "-beside.bin", "beside");
+        string beside = "../" + Path.GetFileName(queryDataPath) + "-beside.bin";
+        BRABENOServices services = BRABENOServices.Instance;
+
+        Assert.Throws<UnauthorizedAccessException>(() => services.DownloadChunk(new FileInfoObject { fileName = beside, bufferSize = 1000 }, queryDataPath));
+        Assert.Throws<UnauthorizedAccessException>(() => services.GetFileSize(beside, queryDataPath));
+        Assert.Throws<UnauthorizedAccessException>(() => services.CheckFileHash(beside, queryDataPath));
+        Assert.Throws<UnauthorizedAccessException>(() => services.ExecuteSelectQuery(new DataConnectionManager.IDataConnection.SelectQueryMessage
+            { connectionName = "ODBCDataConnection", selectQuery = "SELECT 1", fileName = beside }, queryDataPath));
+        Assert.Equal("beside", File.ReadAllText(queryDataPath + "-beside.bin"));
+    }
 }
 
 public class UploadAndDeleteTests

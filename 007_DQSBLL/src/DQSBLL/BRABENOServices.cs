@@ -268,6 +268,20 @@ namespace DQSBLL
         }
 
         /// <summary>
+        /// Resolves a file name relative to the query data folder and ensures it stays below that folder
+        /// </summary>
+        private static string GetPathInsideQueryDataPath(string queryDataPath, string fileName)
+        {
+            string dataDirectory = Path.GetFullPath(queryDataPath);
+            if (!dataDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                dataDirectory += Path.DirectorySeparatorChar;
+            string fullPath = Path.GetFullPath(Path.Combine(dataDirectory, fileName));
+            if (!fullPath.StartsWith(dataDirectory, StringComparison.OrdinalIgnoreCase) || fullPath.Length == dataDirectory.Length)
+                throw new UnauthorizedAccessException("Path is outside the query data directory: " + fileName);
+            return fullPath;
+        }
+
+        /// <summary>
         /// Method to delete all update files from UpdateFilesDirectory
         /// </summary>
         public void ClearUpdateFilesDirectory(string updateFilesDirectory)
@@ -616,7 +630,7 @@ namespace DQSBLL
         {
             try
             {
-                FileInfo outputfile = new FileInfo(Path.Combine(queryDataPath, selectQueryMessage.fileName));
+                FileInfo outputfile = new FileInfo(GetPathInsideQueryDataPath(queryDataPath, selectQueryMessage.fileName));
                 if (log.IsDebugEnabled)
                     log.Debug("ExecuteSelectQuery request received...");
                 string message = "SelectQueryMessage:\r\n";
@@ -652,8 +666,8 @@ namespace DQSBLL
             if (log.IsInfoEnabled && fileInfoObj.offset == 0)
                 log.Info("*********Chunk based client download started*********");
             string filepath = string.Empty;
-            if (queryDataPath != null || queryDataPath != String.Empty)
-                filepath = Path.Combine(queryDataPath, fileInfoObj.fileName);
+            if (!String.IsNullOrEmpty(queryDataPath))
+                filepath = GetPathInsideQueryDataPath(queryDataPath, fileInfoObj.fileName);
 
             if (!File.Exists(filepath))
                 throw new FileNotFoundException(filepath);
@@ -706,7 +720,7 @@ namespace DQSBLL
             if (string.IsNullOrEmpty(queryDataPath))
                 queryDataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, queryDataPath ?? string.Empty);
 
-            string filepath = queryDataPath + @"\" + FileName;
+            string filepath = GetPathInsideQueryDataPath(queryDataPath, FileName);
             if (!File.Exists(filepath))
                 throw new FileNotFoundException(filepath);
             return new FileInfo(filepath).Length;
@@ -723,7 +737,7 @@ namespace DQSBLL
 
         public string CheckFileHash(string FileName, string queryDataPath)
         {
-            string fileName = queryDataPath + @"\" + FileName;
+            string fileName = GetPathInsideQueryDataPath(queryDataPath, FileName);
             MD5CryptoServiceProvider cryptoProvider = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] buffer;
             using (FileStream filestream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096))
