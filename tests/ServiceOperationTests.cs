@@ -75,6 +75,8 @@ public class UploadAndDeleteTests
 
         services.UploadFile(File(folder + "/sub/a.txt", "uploaded"));
         Assert.Equal("uploaded", System.IO.File.ReadAllText(Path.Combine(baseFolder, folder, "sub", "a.txt")));
+        services.UploadFile(File(folder + "/sub/a.txt", "again"));
+        Assert.Equal("again", System.IO.File.ReadAllText(Path.Combine(baseFolder, folder, "sub", "a.txt")));
         Assert.Throws<UnauthorizedAccessException>(() => services.UploadFile(File("../outside.txt", "x")));
 
         services.DeleteFileOrDirectory(File(folder + "/sub/a.txt", ""));
@@ -92,6 +94,8 @@ public class UploadAndDeleteTests
 
         services.UploadUpdates(File("C:/client/side/DQSBLL.dll", "new version"), updates);
         Assert.Equal("new version", System.IO.File.ReadAllText(Path.Combine(baseFolder, updates, "DQSBLL.dll")));
+        services.UploadUpdates(File("C:/client/side/DQSBLL.dll", "newer"), updates);
+        Assert.Equal("newer", System.IO.File.ReadAllText(Path.Combine(baseFolder, updates, "DQSBLL.dll")));
         Assert.Throws<ArgumentException>(() => services.UploadUpdates(File("a.dll", "x"), ""));
 
         services.ClearUpdateFilesDirectory(updates);

@@ -96,7 +96,7 @@ namespace DQSBLL
                 }
                 if (log.IsInfoEnabled)
                     log.Info("Saving file to: " + fullname);
-                using (FileStream wstrm = fi.OpenWrite())
+                using (FileStream wstrm = fi.Open(FileMode.Create, FileAccess.Write))
                 {
                     wstrm.Write(fileObj.fileBytes, 0, fileObj.fileBytes.Length);
                     wstrm.Flush();
@@ -137,7 +137,7 @@ namespace DQSBLL
                 }
                 if (log.IsInfoEnabled)
                     log.Info("Saving file to: " + fullname);
-                using (FileStream wstrm = fi.OpenWrite())
+                using (FileStream wstrm = fi.Open(FileMode.Create, FileAccess.Write))
                 {
                     wstrm.Write(fileObj.fileBytes, 0, fileObj.fileBytes.Length);
                     wstrm.Flush();
