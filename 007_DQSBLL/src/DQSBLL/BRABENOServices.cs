@@ -42,7 +42,7 @@ namespace DQSBLL
 
         public string GetServerTime()
         {
-            string servertime = DateTime.Now.ToString("dd-MM-yy hh:mm:ss");
+            string servertime = DateTime.Now.ToString("dd-MM-yy HH:mm:ss");
             if (log.IsInfoEnabled)
                 log.Info("Returning servertime: " + servertime);
             return servertime;
@@ -52,7 +52,7 @@ namespace DQSBLL
         /// </summary>
         public string GetServerTimeInTwenty()
         {
-            string servertime = DateTime.Now.ToString("dd-MM-yy hh:mm:ss");
+            string servertime = DateTime.Now.ToString("dd-MM-yy HH:mm:ss");
             System.Threading.Thread.Sleep(1000 * 60 * 5);
             return servertime;
         }
@@ -444,7 +444,7 @@ namespace DQSBLL
         {
             try
             {
-                ServiceRestart(COMMANDS.SIMPLE_RESTART_ONLY, AppType.WINDOWS_SERVICE, servicename, 5);
+                ServiceRestart(COMMANDS.SIMPLE_RESTART_ONLY, AppType.WINDOWS_SERVICE, servicename, delay);
                 System.Threading.Thread.Sleep(3000);
             }
             catch (Exception ex)
