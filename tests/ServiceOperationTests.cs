@@ -214,4 +214,18 @@ public class FolderListingTests
         Assert.Null(new XmlDocument { InnerXml = BRABENOServices.Instance.GetFolderAndFileInfo(false) }.SelectSingleNode("//AssemblyInfo"));
         Assert.Matches(@"^\d\d-\d\d-\d\d \d\d:\d\d:\d\d$", BRABENOServices.Instance.GetServerTime());
     }
+
+    [Fact]
+    public void ReaderScansAgainAndListsANativeDllWithoutAssemblyInfo()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "dqs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, "native.dll"), new byte[] { 0x7f, 0x45, 0x4c, 0x46, 2, 1, 1 });
+        FolderstructureReader.FolderReaderXML reader = new FolderstructureReader.FolderReaderXML();
+
+        XmlDocument first = new XmlDocument { InnerXml = reader.GetFolderStructure(folder, true) };
+        Assert.NotNull(first.SelectSingleNode("/myRoot/file[@label='native.dll' and not(AssemblyInfo)]"));
+        XmlDocument second = new XmlDocument { InnerXml = reader.GetFolderStructure(folder, true) };
+        Assert.Single(second.SelectNodes("/myRoot/file"));
+    }
 }

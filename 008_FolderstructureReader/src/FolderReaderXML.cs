@@ -20,6 +20,9 @@ namespace FolderstructureReader
 		
 		public string GetFolderStructure(string folderPath, bool verbose)
 		{
+			// A document holds one root, so the root of an earlier call is removed first.
+			if (oElmntRoot != null)
+				xmlDoc.RemoveChild(oElmntRoot);
 			oElmntRoot = xmlDoc.CreateElement("myRoot");
 			
 			// The label is the text after the last backslash, so "C:\\a\\b" gives "b", and a path
@@ -43,7 +46,8 @@ namespace FolderstructureReader
 				ms.Read(msArray, 0, (int)ms.Length);
 				ms.Flush();
 				ms.Close();
-				strXml = Encoding.Default.GetString(msArray).Trim();	
+				// Save writes UTF-8 (the declaration names no encoding); the reader drops a byte order mark.
+				strXml = new StreamReader(new MemoryStream(msArray), Encoding.UTF8).ReadToEnd().Trim();	
 			}
 			
 			return strXml;
@@ -76,12 +80,14 @@ namespace FolderstructureReader
 				if(verbose && objFile.Extension == ".dll"){
 					
 					XmlElement asblyElmnt = xmlDoc.CreateElement("AssemblyInfo");
-					// This throws for a .dll that is not a .NET assembly, and the exception ends
-					// the whole scan.
-					AssemblyName myAssemblyName = AssemblyName.GetAssemblyName(objFile.FullName);
-					
-					asblyElmnt.SetAttribute("name", myAssemblyName.ToString());
-					oElmnt.AppendChild(asblyElmnt);
+					// A .dll that is not a .NET assembly is listed without AssemblyInfo.
+					try {
+						AssemblyName myAssemblyName = AssemblyName.GetAssemblyName(objFile.FullName);
+						
+						asblyElmnt.SetAttribute("name", myAssemblyName.ToString());
+						oElmnt.AppendChild(asblyElmnt);
+					} catch (BadImageFormatException) {
+					}
 					
 				}
 				oElmntParent.AppendChild(oElmnt);
