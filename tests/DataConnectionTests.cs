@@ -53,6 +53,7 @@ public class MySQLODBCDataConnectionTests
     [InlineData("clerk@dqs_other", "clerk@%", "dqs_other")]
     [InlineData("dqs_other", "dqs@%", "dqs_other")]
     [InlineData("reader:reader_pw", "reader@%", "dqs")]
+    [InlineData(null, "dqs@%", "dqs")]
     public void AccountingStringChoosesTheCredentials(string accountingName, string user, string database)
     {
         ReturnDataInfo info = Db.Query("MySQLODBCDataConnection", "SELECT CURRENT_USER() AS u, DATABASE() AS d", accountingName);
@@ -61,6 +62,17 @@ public class MySQLODBCDataConnectionTests
         DataRow row = info.dataSet.Tables[0].Rows[0];
         Assert.Equal(user, row["u"]);
         Assert.Equal(database, row["d"]);
+    }
+
+    [Fact]
+    public void DatabaseOnlyStringAfterCredentialsUsesTheDefaultUser()
+    {
+        IConnection connection = DataConnectionManager.DataConnectionFactory.Instance.GetConnection("MySQLODBCDataConnection");
+        string file = Path.GetTempFileName();
+        connection.ExecuteSelectQuery("SELECT CURRENT_USER() AS u", file, "reader:reader_pw@dqs");
+
+        DataRow row = connection.ExecuteSelectQuery("SELECT CURRENT_USER() AS u, DATABASE() AS d", file, "dqs_other").dataSet.Tables[0].Rows[0];
+        Assert.Equal(new object[] { "dqs@%", "dqs_other" }, row.ItemArray);
     }
 
     [Fact]

@@ -64,12 +64,6 @@ namespace MySQLODBCDataConnection
 
         private readonly long _rowColumnFactorThreshold;
 
-        private string _databaseName = "";
-
-        private string _userName = "";
-
-        private string _password = "";
-
         #endregion
 
         #region PRIVATE METHODS
@@ -122,11 +116,18 @@ namespace MySQLODBCDataConnection
         public ReturnDataInfo ExecuteSelectQuery(string selectQuery, string serializedDataSetFile)
         {
             return DoExecuteSelectQuery(selectQuery,
-                serializedDataSetFile);
+                serializedDataSetFile, "", "", "");
         }
 
         public ReturnDataInfo ExecuteSelectQuery(string selectQuery, string serializedDataSetFile, string accountingName)
         {
+            var databaseName = "";
+            var userName = "";
+            var password = "";
+
+            //No accountingstring, use the defaults (from config)
+            accountingName = accountingName ?? "";
+
             var startPosColon = accountingName.IndexOf(':');
             var startPosAmper = accountingName.IndexOf('@');
 
@@ -136,20 +137,20 @@ namespace MySQLODBCDataConnection
                 if (startPosAmper == -1)
                 {
                     //Accountingstring is only databasename
-                    _databaseName = accountingName;
+                    databaseName = accountingName;
                 }
                 else
                 {
                     //Accountingstring has username@databasename
-                    _userName = accountingName.Substring(0, startPosAmper);
-                    _databaseName = accountingName.Substring(startPosAmper + 1);
+                    userName = accountingName.Substring(0, startPosAmper);
+                    databaseName = accountingName.Substring(startPosAmper + 1);
                 }
             }
             else if (startPosAmper == -1)
             {
                 //Accountingstring is username:password
-                _userName = accountingName.Substring(0, startPosColon);
-                _password = accountingName.Substring(startPosColon + 1);
+                userName = accountingName.Substring(0, startPosColon);
+                password = accountingName.Substring(startPosColon + 1);
             }
             else
             {
@@ -167,23 +168,24 @@ namespace MySQLODBCDataConnection
 
                 }
 
-                _userName = accountingName.Substring(0, startPosColon);
+                userName = accountingName.Substring(0, startPosColon);
 
-                _password = accountingName.Substring(startPosColon + 1,
+                password = accountingName.Substring(startPosColon + 1,
                     startPosAmper - startPosColon - 1);
 
-                _databaseName = accountingName.Substring(startPosAmper + 1);
+                databaseName = accountingName.Substring(startPosAmper + 1);
                 
             }
 
             return DoExecuteSelectQuery(selectQuery,
-                serializedDataSetFile);
+                serializedDataSetFile, databaseName, userName, password);
         }
         #endregion
 
         #region INTERNAL METHODS
 
-        private ReturnDataInfo DoExecuteSelectQuery(string selectQuery, String serializedDataSetFile)
+        private ReturnDataInfo DoExecuteSelectQuery(string selectQuery, String serializedDataSetFile,
+            string databaseName, string userName, string password)
         {
             OdbcConnection conn = null;
 
@@ -209,7 +211,7 @@ namespace MySQLODBCDataConnection
                 var hidePassword = false;
                 var editedConStr = _conStr;
 
-                if (_databaseName == "")
+                if (databaseName == "")
                 {
                     //USE DEFAULT (from config)
                     editedConStr = editedConStr + "Database=" + QuoteValue(_defaultDatabase) + "; ";
@@ -217,10 +219,10 @@ namespace MySQLODBCDataConnection
                 else
                 {
                     //Use given
-                    editedConStr = editedConStr + "Database=" + QuoteValue(_databaseName) + "; ";
+                    editedConStr = editedConStr + "Database=" + QuoteValue(databaseName) + "; ";
                 }
 
-                if (_userName == "")
+                if (userName == "")
                 {
                     //USE DEFAULT (from config)
                     editedConStr = editedConStr + "Uid=" + QuoteValue(_defaultUid) + "; ";
@@ -228,17 +230,17 @@ namespace MySQLODBCDataConnection
                 else
                 {
                     //Use given
-                    editedConStr = editedConStr + "Uid=" + QuoteValue(_userName) + "; ";
+                    editedConStr = editedConStr + "Uid=" + QuoteValue(userName) + "; ";
                 }
 
-                if (_password == "")
+                if (password == "")
                 {
                     //USE THE DEFAULT FROM CONFIG
                     editedConStr = editedConStr + "Pwd=" + QuoteValue(_defaultPwd) + "; ";
                 }
                 else
                 {
-                    editedConStr = editedConStr + "Pwd=" + QuoteValue(_password) + "; ";
+                    editedConStr = editedConStr + "Pwd=" + QuoteValue(password) + "; ";
                     hidePassword = true;
                 }
                 
@@ -248,7 +250,7 @@ namespace MySQLODBCDataConnection
                 {
                     log.Info("Connectionstring edited to: " +
 
-                        editedConStr.Replace("Pwd=" + QuoteValue(hidePassword ? _password : _defaultPwd) + "; ", "Pwd=**********; "));
+                        editedConStr.Replace("Pwd=" + QuoteValue(hidePassword ? password : _defaultPwd) + "; ", "Pwd=**********; "));
                 }
 
                 if (log.IsInfoEnabled)
