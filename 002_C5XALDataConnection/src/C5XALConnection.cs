@@ -71,7 +71,6 @@ namespace C5XALDataConnection
 				// Get Installation path of C5
 				RegistryKey regKey = Registry.LocalMachine;
 				regKey = regKey.OpenSubKey(@"SOFTWARE\Microsoft C5");
-				regKey = null;
 				if (regKey == null)
 				{
 				    string errText = @"Unable to open registry key: SOFTWARE\Microsoft C5";
@@ -92,6 +91,7 @@ namespace C5XALDataConnection
                 else
 				{
 				    c5InstallDir = (string) regKey.GetValue("InstallPath");
+				    regKey.Close();
 				    if(log.IsInfoEnabled)
 				    {
 				        log.Info("C5 installation directory read from registry: " + c5InstallDir);
@@ -224,17 +224,17 @@ namespace C5XALDataConnection
 					log.Info(@"Overriding default C5 accounting name (" + this.C5AccountingName +
 					         ") with client specified name: " + C5AccountingName);
 				}
-				this.C5AccountingName = C5AccountingName;
+				return DoExecuteSelectQuery(selectQuery, serializedDataSetFile, C5AccountingName);
 			}
-			return DoExecuteSelectQuery(selectQuery, serializedDataSetFile);
+			return DoExecuteSelectQuery(selectQuery, serializedDataSetFile, this.C5AccountingName);
 		}
 
 		public ReturnDataInfo ExecuteSelectQuery(string selectQuery, string serializedDataSetFile)
 		{
-			return DoExecuteSelectQuery(selectQuery, serializedDataSetFile);	
+			return DoExecuteSelectQuery(selectQuery, serializedDataSetFile, this.C5AccountingName);	
 		}
 
-		private ReturnDataInfo DoExecuteSelectQuery(string selectQuery, string serializedDataSetFile)
+		private ReturnDataInfo DoExecuteSelectQuery(string selectQuery, string serializedDataSetFile, string accountingName)
 		{
 			ReturnDataInfo returnDataInfo = null;
 
@@ -292,7 +292,7 @@ namespace C5XALDataConnection
 				EditQueryString(ref selectQuery);
 
                 // Prepare connection, start c5 shutdown process, prepare c5 startinfo (arguments, script directory etc.) for the C5 exec script
-				PrepareConnection(selectQuery);
+				PrepareConnection(selectQuery, accountingName);
 
                 // Remove existing data file
 				FileInfo outputFileInfo = new FileInfo(datafileFullName);
@@ -391,6 +391,7 @@ namespace C5XALDataConnection
 				    // Kill process and wait for exit to happen
 				    c5Gui.Kill();
 				    c5Gui.WaitForExit();
+				    c5Gui.Close();
 
 				    if (Process.GetProcessesByName(C5GUI).Length != 0 || 
 				        Process.GetProcessesByName(C5CONSOLE).Length != 0)
@@ -412,6 +413,7 @@ namespace C5XALDataConnection
 				    }
 				    throw new Exception(ex + "\r\nplease check log file for further information.");
 				}
+				c5Gui.Close();
 				if (log.IsInfoEnabled)
 				{
 					log.Info(@"Exits C5 Process");
@@ -740,7 +742,7 @@ namespace C5XALDataConnection
 			return true;
 		}
 		
-		private void PrepareConnection(string selectQuery)
+		private void PrepareConnection(string selectQuery, string accountingName)
 		{
 			if (log.IsInfoEnabled)
 			{
@@ -823,7 +825,7 @@ namespace C5XALDataConnection
 
 			#region C5 ACCOUNTING NAME
 
-			if (String.IsNullOrEmpty(C5AccountingName))
+			if (String.IsNullOrEmpty(accountingName))
 			{
 				string errortxt =
 					@"No default accounting name specified in configuration file";
@@ -833,7 +835,7 @@ namespace C5XALDataConnection
 				}
 				throw new InvalidOperationException(errortxt);
 			}
-			c5StartInfo.Arguments += @" -F" + QuoteArgument(C5AccountingName);
+			c5StartInfo.Arguments += @" -F" + QuoteArgument(accountingName);
 			#endregion
 
 			c5StartInfo.WorkingDirectory = c5InstallDir;

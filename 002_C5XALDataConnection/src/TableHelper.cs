@@ -55,6 +55,7 @@ namespace C5XALDataConnection
 				{
 					log.Error(@"Throwing exception", e);
 				}
+				throw;
 			}
 		}
 
@@ -161,6 +162,11 @@ namespace C5XALDataConnection
 				outputLine = reader.ReadLine();
 				reader.Close();
 			}			
+			// An empty data file (no data written) gives a table without columns or rows
+			if (outputLine == null)
+			{
+				return;
+			}
 	
 			// Count columns
 			RegexOptions rgxOption = 
