@@ -68,7 +68,13 @@ namespace DataConnectionManager
                 // "A\\\\B" opens the same key as "A\\B".
                 if (!subKeyStr.Equals(string.Empty))
                 {
+                    Microsoft.Win32.RegistryKey parentKey = workKey;
                     workKey = workKey.OpenSubKey(subKeyStr, writable);
+                    // Intermediate keys are closed; baseKey stays open for the caller.
+                    if (parentKey != baseKey)
+                    {
+                        parentKey.Close();
+                    }
                 }
             }
             while ((end != -1) && (workKey != null));

@@ -157,7 +157,7 @@ namespace DataConnectionManager.IDataConnection
 					return longObject.ToString(culture);
 				case "System.DateTime":
 					DateTime datetimeObject =
-						datareader.GetDate(i);
+						datareader.GetDateTime(i);
 					return datetimeObject.ToString(culture);
 				case "System.Double":
 					double doubleObject = datareader.GetDouble(i);
