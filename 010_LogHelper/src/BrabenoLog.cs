@@ -92,7 +92,11 @@ namespace LogHelper
                     // once; Add would throw on a duplicate key.
                     if (!_logs.ContainsKey(name))
                     {
-                        _logs.Add(name, this.CreateLogger(name));
+                        // Readers take no lock, so a copy gets the new logger and then replaces
+                        // the dictionary they read; a dictionary once published never changes.
+                        Dictionary<string, ILog> logs = new Dictionary<string, ILog>(_logs);
+                        logs.Add(name, this.CreateLogger(name));
+                        _logs = logs;
                     }
                 }
             }
