@@ -39,6 +39,23 @@ public class DownloadTests
         Assert.Equal(content, downloaded.ToArray());
         Assert.Throws<InvalidOperationException>(() => services.DownloadChunk(new FileInfoObject { fileName = "result.bin", offset = 2501, bufferSize = 1000 }, queryDataPath));
     }
+
+    [Fact]
+    public void NamesOutsideTheQueryDataFolderAreRefused()
+    {
+        string queryDataPath = Path.Combine(Path.GetTempPath(), "dqs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(queryDataPath);
+        File.WriteAllText(queryDataPath + "-beside.bin", "beside");
+        string beside = "../" + Path.GetFileName(queryDataPath) + "-beside.bin";
+        BRABENOServices services = BRABENOServices.Instance;
+
+        Assert.Throws<UnauthorizedAccessException>(() => services.DownloadChunk(new FileInfoObject { fileName = beside, bufferSize = 1000 }, queryDataPath));
+        Assert.Throws<UnauthorizedAccessException>(() => services.GetFileSize(beside, queryDataPath));
+        Assert.Throws<UnauthorizedAccessException>(() => services.CheckFileHash(beside, queryDataPath));
+        Assert.Throws<UnauthorizedAccessException>(() => services.ExecuteSelectQuery(new DataConnectionManager.IDataConnection.SelectQueryMessage
+            { connectionName = "ODBCDataConnection", selectQuery = "SELECT 1", fileName = beside }, queryDataPath));
+        Assert.Equal("beside", File.ReadAllText(queryDataPath + "-beside.bin"));
+    }
 }
 
 public class UploadAndDeleteTests
@@ -58,6 +75,8 @@ public class UploadAndDeleteTests
 
         services.UploadFile(File(folder + "/sub/a.txt", "uploaded"));
         Assert.Equal("uploaded", System.IO.File.ReadAllText(Path.Combine(baseFolder, folder, "sub", "a.txt")));
+        services.UploadFile(File(folder + "/sub/a.txt", "again"));
+        Assert.Equal("again", System.IO.File.ReadAllText(Path.Combine(baseFolder, folder, "sub", "a.txt")));
         Assert.Throws<UnauthorizedAccessException>(() => services.UploadFile(File("../outside.txt", "x")));
 
         services.DeleteFileOrDirectory(File(folder + "/sub/a.txt", ""));
@@ -75,6 +94,8 @@ public class UploadAndDeleteTests
 
         services.UploadUpdates(File("C:/client/side/DQSBLL.dll", "new version"), updates);
         Assert.Equal("new version", System.IO.File.ReadAllText(Path.Combine(baseFolder, updates, "DQSBLL.dll")));
+        services.UploadUpdates(File("C:/client/side/DQSBLL.dll", "newer"), updates);
+        Assert.Equal("newer", System.IO.File.ReadAllText(Path.Combine(baseFolder, updates, "DQSBLL.dll")));
         Assert.Throws<ArgumentException>(() => services.UploadUpdates(File("a.dll", "x"), ""));
 
         services.ClearUpdateFilesDirectory(updates);
@@ -192,5 +213,19 @@ public class FolderListingTests
         Assert.NotNull(root.SelectSingleNode("folder[@label='DataConnections']/file[@label='ODBCDataConnection.dll']/AssemblyInfo[starts-with(@name, 'ODBCDataConnection, Version=')]"));
         Assert.Null(new XmlDocument { InnerXml = BRABENOServices.Instance.GetFolderAndFileInfo(false) }.SelectSingleNode("//AssemblyInfo"));
         Assert.Matches(@"^\d\d-\d\d-\d\d \d\d:\d\d:\d\d$", BRABENOServices.Instance.GetServerTime());
+    }
+
+    [Fact]
+    public void ReaderScansAgainAndListsANativeDllWithoutAssemblyInfo()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "dqs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, "native.dll"), new byte[] { 0x7f, 0x45, 0x4c, 0x46, 2, 1, 1 });
+        FolderstructureReader.FolderReaderXML reader = new FolderstructureReader.FolderReaderXML();
+
+        XmlDocument first = new XmlDocument { InnerXml = reader.GetFolderStructure(folder, true) };
+        Assert.NotNull(first.SelectSingleNode("/myRoot/file[@label='native.dll' and not(AssemblyInfo)]"));
+        XmlDocument second = new XmlDocument { InnerXml = reader.GetFolderStructure(folder, true) };
+        Assert.Single(second.SelectNodes("/myRoot/file"));
     }
 }
