@@ -117,6 +117,8 @@ public class MailTests
         string byArguments = Received();
         AssertHeader(byArguments, "From", "Other Name");
         AssertHeader(byArguments, "Subject", "Other subject");
+        new Mail(config).SendMail("Other body", "Only Name");
+        AssertHeader(Received(), "From", "Only Name");
 
         new Mail("a@example.com", "pw", port, "localhost", false)
             .SendMail("user@example.com", "me@example.com", "Me", "Low one", "Text", MailPriority.Low);
@@ -135,6 +137,12 @@ public class MailTests
         new Mail(config).SendMailAsync("Async body", (sender, e) => sent.Set());
         Assert.True(sent.WaitOne(10000));
         AssertHeader(Received(), "Subject", "Async notice");
+
+        ManualResetEvent sentToo = new ManualResetEvent(false);
+        new Mail("a@example.com", "pw", port, "localhost", false)
+            .SendMailAsync("user@example.com", "me@example.com", "Me", "Async low", "Text", MailPriority.Low, (sender, e) => sentToo.Set());
+        Assert.True(sentToo.WaitOne(10000));
+        AssertHeader(Received(), "Subject", "Async low");
     }
 
     [Fact]
