@@ -118,6 +118,21 @@ public class InstallerTests
     }
 
     [Fact]
+    public void AConfigurationEditThatFailsFailsTheInstall()
+    {
+        string folder = ServiceProcess.Copy(config =>
+        {
+            XmlNode data = config.SelectSingleNode("//clientProviders/provider/securityProviderData");
+            data.ParentNode.RemoveChild(data);
+        });
+        Answer<EconomicSystemIntegrationSelecterDialog>(form => ((Button)Find(form, "okButton")).PerformClick());
+        Answer<PasswordDialog>(form => ((Button)Find(form, "okButton")).PerformClick());
+        ProjectInstaller installer = new ProjectInstaller();
+        installer.Context = new InstallContext(null, new[] { "assemblypath=" + Path.Combine(folder, "DataQueryService.exe") });
+        Assert.Throws<System.Configuration.ConfigurationErrorsException>(() => Install(installer));
+    }
+
+    [Fact]
     public void ManipulatorReadsAndWritesTheShippedFiles()
     {
         string folder = ServiceProcess.Copy(unchanged => { });

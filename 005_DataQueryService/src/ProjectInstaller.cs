@@ -112,11 +112,12 @@ namespace DataQueryService {
 
             try {
                
-                // Base install errors are only logged, so the dialogs and configuration edits
-                // still run after a failed registration.
+                // Base install errors are logged and thrown again, so a failed registration fails
+                // the install before the dialogs run.
                 base.Install(stateServer);
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "base.Install escaped with: " + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
 
             string targetDir = "";
@@ -134,9 +135,8 @@ namespace DataQueryService {
                 sqd.startShowDialogInSingleThreadedApartment();
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "EconomicSystemIntegrationSelecterDialog: " + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
-            // A dialog that failed to construct leaves sqd null. Installation then goes on, and
-            // the SelectedEconomicSystem access below throws inside its try block.
             if (sqd != null && sqd.AbortInstall) {
                 throw new System.Configuration.Install.InstallException("Installationen er afbrudt af bruger: " + "Installation aborted by user");
             }
@@ -154,6 +154,7 @@ namespace DataQueryService {
                 }
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", string.Format("Configedit on targetdir '{0}': ", targetDir) + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
 
             PasswordDialog pd = new PasswordDialog();
@@ -162,22 +163,22 @@ namespace DataQueryService {
                 throw new System.Configuration.Install.InstallException("Installationen er afbrudt af bruger: " + "Installation aborted by user");
             }
 
-            // If the manipulator failed to construct, cm is null here, and each of these calls
-            // fails with only an event log entry.
             try {
                 cm.SetErrorMailPermission(false);
                 cm.SetUserCredentials(pd.dorvetixUsername, pd.dorvetixPassword);
                 cm.SetServicename("dorvetix");
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "configedit set: " + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
 
             try {
                 // Nothing reaches disk until this call, so the edits above are lost if it fails,
-                // and the failure is only logged.
+                // and the failure fails the install.
                 cm.WriteToDisk();
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "configedit WriteToDisk: " + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
         
         }
@@ -188,8 +189,8 @@ namespace DataQueryService {
         public override void Rollback(System.Collections.IDictionary savedState)
         {
             try {
-                // Rollback and uninstall failures are logged and never rethrown, so the installer
-                // always reports success for them.
+                // Rollback failures are logged and never rethrown, so the installer always reports
+                // success for them.
                 base.Rollback(savedState);
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "Rollback: " + ex.ToString(), EventLogEntryType.Error);
@@ -197,7 +198,7 @@ namespace DataQueryService {
         }
 
         /// <summary>
-        /// Uninstalls the service; errors are written to the event log.
+        /// Uninstalls the service; errors are written to the event log and thrown again.
         /// </summary>
         public override void Uninstall(System.Collections.IDictionary stateServer)
         {
@@ -205,6 +206,7 @@ namespace DataQueryService {
                 base.Uninstall(stateServer);
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "Uninstall: " + ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
         }
         #endregion
