@@ -35,8 +35,8 @@ namespace BRABENOAdmin
         }
 
         /// <summary>
-        /// Runs once per process; if no service image path contains "DataQueryService", or any
-        /// lookup throws, the monitor stays disabled and the controller stays null.
+        /// Runs once per process; if no service image path contains "DataQueryService", or the
+        /// services cannot be listed, the monitor stays disabled and the controller stays null.
         /// </summary>
         static Admin()
         {
@@ -47,12 +47,19 @@ namespace BRABENOAdmin
                 RegistryKey hklm = Registry.LocalMachine;
                 foreach (ServiceController s in services)
                 {
-                    string servicepath = "SYSTEM\\CurrentControlSet\\Services\\" + s.ServiceName;
-                    RegistryKey key = hklm.OpenSubKey(servicepath, false);
-                    // A service key without ImagePath makes GetValue return null and ToString
-                    // throw, which ends the whole search through the empty catch.
-                    string fullpath = Environment.ExpandEnvironmentVariables(key.GetValue("ImagePath").ToString());
-                    key.Close();
+                    string fullpath;
+                    try
+                    {
+                        string servicepath = "SYSTEM\\CurrentControlSet\\Services\\" + s.ServiceName;
+                        RegistryKey key = hklm.OpenSubKey(servicepath, false);
+                        fullpath = Environment.ExpandEnvironmentVariables(key.GetValue("ImagePath").ToString());
+                        key.Close();
+                    }
+                    catch (Exception)
+                    {
+                        // A service key that cannot be read or has no ImagePath is skipped.
+                        continue;
+                    }
                     // The first matching service wins; any later services with the same text in
                     // their path are never considered.
                     if (fullpath.Contains("DataQueryService"))
@@ -306,9 +313,10 @@ namespace BRABENOAdmin
                     }
                     if (_breakStartWait)
                     {
-                        // EndInvoke blocks until WaitForStatus returns, so a stop request still
-                        // waits for Running to be reached.
-                        wfs.EndInvoke(res);
+                        // EndInvoke blocks until WaitForStatus returns, so it is called only once the
+                        // wait is over; a stop request does not wait for Running.
+                        if (res.IsCompleted)
+                            wfs.EndInvoke(res);
                         return false;
                     }
                     Thread.Sleep(1000);
