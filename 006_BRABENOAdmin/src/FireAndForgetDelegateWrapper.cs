@@ -60,6 +60,12 @@ namespace BRABENOAdmin
 
         public IAsyncResult Invoke(Delegate d, params object[] args)
         {
+            lock (this)
+            {
+                // Cleared per call, so Result waits for this call and not a previous one.
+                _result = null;
+                _resultIsSetflag = false;
+            }
             return this.Invoker.BeginInvoke(d, args, new AsyncCallback(this.CleanUp), null);
         }
 
