@@ -157,10 +157,10 @@ namespace DataQueryService {
                 if (log.IsDebugEnabled) {
                     log.Debug("Overwiting old config...");
                 }
-                // The file is written in the system default ANSI code page, the same encoding
-                // GetConfigurationFile reads it with. Keep the two in step.
+                // The file is written in UTF-8, the encoding the configuration is parsed with and
+                // the one GetConfigurationFile reads it with. Keep the two in step.
                 using (StreamWriter sw = new StreamWriter(configFile, false, 
-                    System.Text.Encoding.Default)) {
+                    System.Text.Encoding.UTF8)) {
                     sw.Write(configurationFile);
 
                     sw.Flush();
@@ -184,7 +184,7 @@ namespace DataQueryService {
             string configurationFile = null;
 
             try {
-               using (StreamReader sr = new StreamReader(configFile, System.Text.Encoding.Default)) {
+               using (StreamReader sr = new StreamReader(configFile, System.Text.Encoding.UTF8)) {
                   configurationFile = sr.ReadToEnd();
                   sr.Close();
                }
