@@ -35,7 +35,7 @@ public class ServiceTests
         using (ServiceProcess service = new ServiceProcess())
         using (RemotingProcess client = new RemotingProcess("client", "client_secret"))
         {
-            Assert.Equal("Listening for messages at urn:DataQueryService via: urn:DataQueryService", service.ConsoleLine);
+            Assert.Equal("Listening for messages at urn:DataQueryService via: soap.rem://dqs/DataQueryService", service.ConsoleLine);
             Assert.True(service.Serving());
             Assert.Contains("Service is running", service.Log);
             Assert.Contains(" * Via: soap.rem://dqs/DataQueryService\r\n * Address: urn:DataQueryService", service.Log);

@@ -91,8 +91,7 @@ namespace DataQueryService {
                 log.Debug("Listening for messages at Address: " + configMan.Address + " via: " + configMan.Via);
             }
 
-            // The console line prints Address twice and never Via.
-            Console.WriteLine("Listening for messages at " + configMan.Address + " via: " + configMan.Address);
+            Console.WriteLine("Listening for messages at " + configMan.Address + " via: " + configMan.Via);
 
             if (log.IsInfoEnabled) {
                 log.Info("Service is running");
