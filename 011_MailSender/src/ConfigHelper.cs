@@ -106,7 +106,7 @@ namespace MailSender
         /// </summary>
         public string GetAttributeValue(XmlNode node, string name)
         {
-            string value = node.Attributes[name].Value;
+            string value = node.Attributes[name] == null ? null : node.Attributes[name].Value;
  
             if (value == null)
             {
