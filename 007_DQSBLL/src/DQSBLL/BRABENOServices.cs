@@ -333,7 +333,7 @@ namespace DQSBLL
                 oldFile.CopyTo(configurationFilePath + ".bak", true);
                 //Save new configfile
                 if (log.IsInfoEnabled) log.Info("Overwiting old wsePolicyCache...");
-                using (StreamWriter writer = new StreamWriter(configurationFilePath, false, System.Text.Encoding.Default))
+                using (StreamWriter writer = new StreamWriter(configurationFilePath, false, System.Text.Encoding.UTF8))
                 {
                     writer.Write(policyCache);
                     writer.Flush();
@@ -361,7 +361,7 @@ namespace DQSBLL
              string filecontent = null;
              try
              {
-                 using (StreamReader reader = new StreamReader(filepath, System.Text.Encoding.Default))
+                 using (StreamReader reader = new StreamReader(filepath, System.Text.Encoding.UTF8))
                  {
                      filecontent = reader.ReadToEnd();
                      reader.Close();
@@ -384,7 +384,7 @@ namespace DQSBLL
             string filecontent = null;
             try
             {
-                using (StreamReader reader = new StreamReader(filepath, System.Text.Encoding.Default))
+                using (StreamReader reader = new StreamReader(filepath, System.Text.Encoding.UTF8))
                 {
                     filecontent = reader.ReadToEnd();
                     reader.Close();
@@ -415,7 +415,7 @@ namespace DQSBLL
                 oldFile.CopyTo(configurationFilePath + ".bak", true);
                 //Save new configfile
                 if (log.IsInfoEnabled) log.Info("Overwiting old config...");
-                using (StreamWriter writer = new StreamWriter(configurationFilePath, false, System.Text.Encoding.Default))
+                using (StreamWriter writer = new StreamWriter(configurationFilePath, false, System.Text.Encoding.UTF8))
                 {
                     writer.Write(configurationFile);
                     writer.Flush();
