@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -896,9 +897,9 @@ namespace C5XALDataConnection
 			{
 				c5GuiTask = Process.GetProcessesByName(C5GUI);
 			}
-			else if (Process.GetProcessesByName(C5CONSOLE).Length != 0)
+			if (Process.GetProcessesByName(C5CONSOLE).Length != 0)
 			{
-				c5GuiTask = Process.GetProcessesByName(C5CONSOLE);
+				c5GuiTask = (c5GuiTask ?? new Process[0]).Concat(Process.GetProcessesByName(C5CONSOLE)).ToArray();
 			}
 			if (c5GuiTask != null)
 			{
