@@ -298,7 +298,7 @@ namespace SecurityPolicyAssertions
                 writer.WriteEndElement();
             }
 
-            // The endorsing token is written inline, in the <token> element that ReadXml reads
+            // The endorsing token is written inline, in the <token> element that ReadXml reads.
             if (endorsingToken != null)
             {
                 writer.WriteStartElement("endorsingSecurityToken");
@@ -832,9 +832,10 @@ namespace SecurityPolicyAssertions
             {
 				// As on the client, the provider must be a UsernameTokenProvider for the cast and
 				// the property reads to work. The service token is used where one is configured.
-				if ((assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider) != null)
+				TokenProvider<UsernameToken> tokenProvider = assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider;
+				if (tokenProvider != null)
 				{ 
-					UsernameTokenProvider clientTokenProvider = (assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider) as UsernameTokenProvider;
+					UsernameTokenProvider clientTokenProvider = tokenProvider as UsernameTokenProvider;
 					UsernameToken upToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
 
 					this.upClientToken = upToken;

@@ -122,7 +122,7 @@ namespace DQSBLL
                 if (log.IsInfoEnabled) log.Info("Saving uploaded file: " + fileObj.fileFullName);
                 string fullname = fileObj.fileFullName;
 
-                FileInfo fi = new FileInfo(GetPathInsideBaseDirectory(fullname));
+                FileInfo fi = new FileInfo(GetPathInsideBaseDirectory(AppDomain.CurrentDomain.BaseDirectory, fullname));
                 if (log.IsInfoEnabled) log.Info("Basedirectory: " + AppDomain.CurrentDomain.BaseDirectory);
                 fullname = fi.FullName;
                 if (log.IsInfoEnabled) log.Info("Path: " + fullname);
@@ -225,7 +225,7 @@ namespace DQSBLL
                     throw new InvalidOperationException("No file or directory specified in request");
 
                 if (log.IsInfoEnabled) log.Info("Deleting file or directory: " + fileObj.fileFullName);
-                string fullname = GetPathInsideBaseDirectory(fileObj.fileFullName);
+                string fullname = GetPathInsideBaseDirectory(AppDomain.CurrentDomain.BaseDirectory, fileObj.fileFullName);
                 FileInfo file = new FileInfo(fullname);
                 DirectoryInfo directory = new DirectoryInfo(fullname);
                 string returnvalue = string.Empty;
@@ -254,30 +254,17 @@ namespace DQSBLL
         }
 
         /// <summary>
-        /// Resolves a path relative to the service directory and ensures it stays below that directory
+        /// Resolves a path relative to a base directory (the service directory, the query data folder)
+        /// and ensures it stays below that directory
         /// </summary>
-        private static string GetPathInsideBaseDirectory(string relativePath)
+        private static string GetPathInsideBaseDirectory(string directory, string relativePath)
         {
-            string baseDirectory = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
+            string baseDirectory = Path.GetFullPath(directory);
             if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 baseDirectory += Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(Path.Combine(baseDirectory, relativePath));
             if (!fullPath.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase) || fullPath.Length == baseDirectory.Length)
-                throw new UnauthorizedAccessException("Path is outside the service directory: " + relativePath);
-            return fullPath;
-        }
-
-        /// <summary>
-        /// Resolves a file name relative to the query data folder and ensures it stays below that folder
-        /// </summary>
-        private static string GetPathInsideQueryDataPath(string queryDataPath, string fileName)
-        {
-            string dataDirectory = Path.GetFullPath(queryDataPath);
-            if (!dataDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                dataDirectory += Path.DirectorySeparatorChar;
-            string fullPath = Path.GetFullPath(Path.Combine(dataDirectory, fileName));
-            if (!fullPath.StartsWith(dataDirectory, StringComparison.OrdinalIgnoreCase) || fullPath.Length == dataDirectory.Length)
-                throw new UnauthorizedAccessException("Path is outside the query data directory: " + fileName);
+                throw new UnauthorizedAccessException("Path is outside its directory: " + relativePath);
             return fullPath;
         }
 
@@ -630,7 +617,7 @@ namespace DQSBLL
         {
             try
             {
-                FileInfo outputfile = new FileInfo(GetPathInsideQueryDataPath(queryDataPath, selectQueryMessage.fileName));
+                FileInfo outputfile = new FileInfo(GetPathInsideBaseDirectory(queryDataPath, selectQueryMessage.fileName));
                 if (log.IsDebugEnabled)
                     log.Debug("ExecuteSelectQuery request received...");
                 string message = "SelectQueryMessage:\r\n";
@@ -667,7 +654,7 @@ namespace DQSBLL
                 log.Info("*********Chunk based client download started*********");
             string filepath = string.Empty;
             if (!String.IsNullOrEmpty(queryDataPath))
-                filepath = GetPathInsideQueryDataPath(queryDataPath, fileInfoObj.fileName);
+                filepath = GetPathInsideBaseDirectory(queryDataPath, fileInfoObj.fileName);
 
             if (!File.Exists(filepath))
                 throw new FileNotFoundException(filepath);
@@ -720,7 +707,7 @@ namespace DQSBLL
             if (string.IsNullOrEmpty(queryDataPath))
                 queryDataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, queryDataPath ?? string.Empty);
 
-            string filepath = GetPathInsideQueryDataPath(queryDataPath, FileName);
+            string filepath = GetPathInsideBaseDirectory(queryDataPath, FileName);
             if (!File.Exists(filepath))
                 throw new FileNotFoundException(filepath);
             return new FileInfo(filepath).Length;
@@ -737,7 +724,7 @@ namespace DQSBLL
 
         public string CheckFileHash(string FileName, string queryDataPath)
         {
-            string fileName = GetPathInsideQueryDataPath(queryDataPath, FileName);
+            string fileName = GetPathInsideBaseDirectory(queryDataPath, FileName);
             MD5CryptoServiceProvider cryptoProvider = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] buffer;
             using (FileStream filestream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096))
