@@ -12,7 +12,7 @@ using Xunit;
 /// </summary>
 public sealed class ServiceProcess : IDisposable
 {
-    public static readonly string BuildFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../005_DataQueryService/bin/Debug"));
+    public static readonly string BuildFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../DataQueryService/bin/Debug"));
     public readonly string Folder;
     private readonly Process process;
 
