@@ -61,25 +61,23 @@ namespace CommModHelpers
 
         public static void CreateExceptionResponse(Exception exception, IMessage requestMsg, out IMessage responseMsg)
         {
-            ReturnMessage msg = new ReturnMessage(exception, requestMsg as IMethodCallMessage);
-            responseMsg = msg;
+            responseMsg = new ReturnMessage(exception, requestMsg as IMethodCallMessage);
         }
 
         internal static BinaryFormatter CreateBinaryFormatter(bool serialize, bool includeVersionsOrStrictBinding)
         {
-            BinaryFormatter f = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter();
             if (serialize)
             {
-                RemotingSurrogateSelector surrogateSelector = new RemotingSurrogateSelector();
-                f.SurrogateSelector = surrogateSelector;
+                formatter.SurrogateSelector = new RemotingSurrogateSelector();
             }
             else
             {
-                f.SurrogateSelector = null;
+                formatter.SurrogateSelector = null;
             }
-            f.Context = new StreamingContext(StreamingContextStates.Other);
-            f.AssemblyFormat = includeVersionsOrStrictBinding ? FormatterAssemblyStyle.Full : FormatterAssemblyStyle.Simple;
-            return f;
+            formatter.Context = new StreamingContext(StreamingContextStates.Other);
+            formatter.AssemblyFormat = includeVersionsOrStrictBinding ? FormatterAssemblyStyle.Full : FormatterAssemblyStyle.Simple;
+            return formatter;
         }
 
         internal static IMessage DeserializeBinaryRequestMessage(string objectUri, Stream inputStream, bool bStrictBinding, TypeFilterLevel securityLevel)
