@@ -14,7 +14,6 @@ namespace CommModHelpers
         {
             StringBuilder sblog = new StringBuilder();
             FileInfo info = null;
-            string logText = string.Empty;
 
             string baseName = "log.txt";
             string logFilePath = AppDomain.CurrentDomain.BaseDirectory;
@@ -48,12 +47,10 @@ namespace CommModHelpers
                         break;
                     }
 
-                    logText = GetServiceLog(info.FullName);
-
                     // Each insert goes to the front, so the four run bottom-up: text, then banner
                     // above it. Higher numbers are read later and land earlier, so log.txt.2,
                     // log.txt.1, log.txt gives LOG 2, LOG 1, LOG 0 from top down.
-                    sblog.Insert(0, logText);
+                    sblog.Insert(0, GetServiceLog(info.FullName));
                     sblog.Insert(0, "******************************** ******************************************\n");
                     sblog.Insert(0, string.Format("********************************LOG {0}***********************************", count));
                     sblog.Insert(0, "******************************** ******************************************");
@@ -79,16 +76,16 @@ namespace CommModHelpers
                 throw new FileNotFoundException(logfile);
             }
 
-            string log = string.Empty;
+            string logText = string.Empty;
 
             using (StreamReader reader = new StreamReader(oLogFile.FullName, Encoding.Default))
             {
-                log = reader.ReadToEnd();
+                logText = reader.ReadToEnd();
 
                 reader.Close();
             }
 
-            return log;
+            return logText;
         }
     }
 }
