@@ -16,7 +16,7 @@ namespace MailSender
         XmlDocument _config;
 	    
         /// <summary>
-        /// initializes a new instance of the ConfigurationHelper class.
+        /// initializes a new instance of the ConfigHelper class.
         /// </summary>
         /// <param name="filename">the filename of the configuration file. 
         /// Relative to the path of the execution.</param>
