@@ -612,9 +612,7 @@ namespace SecurityPolicyAssertions
                     UsernameTokenProvider clientTokenProvider = assertion.ClientUsernameTokenProvider as UsernameTokenProvider;
                     // The token is built once per filter with the hashed password option, and
                     // every message sent through this filter reuses it.
-                    UsernameToken upToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
-
-                    this.upClientToken = upToken;
+                    this.upClientToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
                 }
 
                 // An endorsing token is required, so client output filters cannot be created
@@ -836,9 +834,7 @@ namespace SecurityPolicyAssertions
 				if (tokenProvider != null)
 				{ 
 					UsernameTokenProvider clientTokenProvider = tokenProvider as UsernameTokenProvider;
-					UsernameToken upToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
-
-					this.upClientToken = upToken;
+					this.upClientToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
 				}
             }
      
