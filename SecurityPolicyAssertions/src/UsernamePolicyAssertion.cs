@@ -816,7 +816,7 @@ namespace SecurityPolicyAssertions
         /// </summary>
         protected class ServiceOutputFilter : SecureConversationServiceSendSecurityFilter
         {
-			private UsernameToken upClientToken = null;
+			private UsernameToken upServiceToken = null;
 
             /// <summary>
             /// Constructor that provides a filter that uses the specified assertion to implement 
@@ -833,8 +833,8 @@ namespace SecurityPolicyAssertions
 				TokenProvider<UsernameToken> tokenProvider = assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider;
 				if (tokenProvider != null)
 				{ 
-					UsernameTokenProvider clientTokenProvider = tokenProvider as UsernameTokenProvider;
-					this.upClientToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
+					UsernameTokenProvider usernameTokenProvider = tokenProvider as UsernameTokenProvider;
+					this.upServiceToken = new UsernameToken(usernameTokenProvider.Username, usernameTokenProvider.Password, PasswordOption.SendHashed);
 				}
             }
      
@@ -855,7 +855,7 @@ namespace SecurityPolicyAssertions
      
                 // Add username token to the response Security
                 UsernameToken serviceToken = 
-                    Helper.ProvideClientToken<UsernameToken>(this.upClientToken, this.GetServiceActor(envelope.CurrentSoap));
+                    Helper.ProvideClientToken<UsernameToken>(this.upServiceToken, this.GetServiceActor(envelope.CurrentSoap));
                 
                 if (serviceToken == null)
                     throw new InvalidOperationException(string.Format(
