@@ -233,8 +233,7 @@ namespace SecurityPolicyAssertions
                         // ReadNode consumes the whole token element, including its subtree, and
                         // leaves the reader on the next node. The ReadEndElement calls below
                         // depend on that position.
-                        XmlNode node = new XmlDocument().ReadNode(reader);
-                        XmlElement element = (XmlElement)node;
+                        XmlElement element = (XmlElement)new XmlDocument().ReadNode(reader);
 
                         endorsingToken = new UsernameToken(element);
 
