@@ -233,8 +233,7 @@ namespace SecurityPolicyAssertions
                         // ReadNode consumes the whole token element, including its subtree, and
                         // leaves the reader on the next node. The ReadEndElement calls below
                         // depend on that position.
-                        XmlNode node = new XmlDocument().ReadNode(reader);
-                        XmlElement element = (XmlElement)node;
+                        XmlElement element = (XmlElement)new XmlDocument().ReadNode(reader);
 
                         endorsingToken = new UsernameToken(element);
 
@@ -612,9 +611,7 @@ namespace SecurityPolicyAssertions
                     UsernameTokenProvider clientTokenProvider = assertion.ClientUsernameTokenProvider as UsernameTokenProvider;
                     // The token is built once per filter with the hashed password option, and
                     // every message sent through this filter reuses it.
-                    UsernameToken upToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
-
-                    this.upClientToken = upToken;
+                    this.upClientToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
                 }
 
                 // An endorsing token is required, so client output filters cannot be created
@@ -818,7 +815,7 @@ namespace SecurityPolicyAssertions
         /// </summary>
         protected class ServiceOutputFilter : SecureConversationServiceSendSecurityFilter
         {
-			private UsernameToken upClientToken = null;
+			private UsernameToken upServiceToken = null;
 
             /// <summary>
             /// Constructor that provides a filter that uses the specified assertion to implement 
@@ -835,10 +832,8 @@ namespace SecurityPolicyAssertions
 				TokenProvider<UsernameToken> tokenProvider = assertion.serviceUsernameTokenProvider ?? assertion.clientUsernameTokenProvider;
 				if (tokenProvider != null)
 				{ 
-					UsernameTokenProvider clientTokenProvider = tokenProvider as UsernameTokenProvider;
-					UsernameToken upToken = new UsernameToken(clientTokenProvider.Username, clientTokenProvider.Password, PasswordOption.SendHashed);
-
-					this.upClientToken = upToken;
+					UsernameTokenProvider usernameTokenProvider = tokenProvider as UsernameTokenProvider;
+					this.upServiceToken = new UsernameToken(usernameTokenProvider.Username, usernameTokenProvider.Password, PasswordOption.SendHashed);
 				}
             }
      
@@ -859,7 +854,7 @@ namespace SecurityPolicyAssertions
      
                 // Add username token to the response Security
                 UsernameToken serviceToken = 
-                    Helper.ProvideClientToken<UsernameToken>(this.upClientToken, this.GetServiceActor(envelope.CurrentSoap));
+                    Helper.ProvideClientToken<UsernameToken>(this.upServiceToken, this.GetServiceActor(envelope.CurrentSoap));
                 
                 if (serviceToken == null)
                     throw new InvalidOperationException(string.Format(
