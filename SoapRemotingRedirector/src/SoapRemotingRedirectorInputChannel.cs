@@ -90,7 +90,7 @@ namespace SoapRemotingRedirector
 				_transport.CloseInputChannel(this);
 
 				if (log.IsDebugEnabled)
-					log.Debug(string.Format("[{0}].Close channel done. Endpoint={1}", _transport.UriScheme, ((OpenAttributeUriElement)_endpoint.Address).Value));
+					log.Debug(string.Format("[{0}].Close channel done. Endpoint={1}", _transport.UriScheme, _endpoint.Address.Value));
 			}
 		}
 
@@ -127,8 +127,8 @@ namespace SoapRemotingRedirector
 		// When input channel is used by SoapReceiver, the callback is what calls the soap receiver
 		private string GetRequestMessageID(AsyncCallback callback)
 		{
-			return ((OpenAttributeUriElement)(GetProperty(callback.Target, "Request") as SoapEnvelope).
-				Context.Addressing.MessageID).Value.ToString();
+			return (GetProperty(callback.Target, "Request") as SoapEnvelope).
+				Context.Addressing.MessageID.Value.ToString();
 		}
 
 		private static object GetProperty(object classInstance, string fieldName)
@@ -195,7 +195,7 @@ namespace SoapRemotingRedirector
 				r.ProcessMessage(message);
 			else
 				throw new Exception(string.Format(
-					"Missing a receiver for endpoint={0}", ((OpenAttributeUriElement)_endpoint.Address).Value));
+					"Missing a receiver for endpoint={0}", _endpoint.Address.Value));
 		}
 	}
 }
