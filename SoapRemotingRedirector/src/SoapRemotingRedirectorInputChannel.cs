@@ -113,8 +113,8 @@ namespace SoapRemotingRedirector
 				// read by reflection from the target of the callback, so this needs a callback
 				// whose target has a Request property.
 				string messageId = GetRequestMessageID(callback);
-				DequeueResponseDelegate m = new DequeueResponseDelegate(DequeueResponse);
-				return m.BeginInvoke(
+				DequeueResponseDelegate dequeue = new DequeueResponseDelegate(DequeueResponse);
+				return dequeue.BeginInvoke(
 					timeout
 					,messageId
 					,callback
@@ -131,11 +131,11 @@ namespace SoapRemotingRedirector
 				Context.Addressing.MessageID.Value.ToString();
 		}
 
-		private static object GetProperty(object classInstance, string fieldName)
+		private static object GetProperty(object classInstance, string propertyName)
 		{
 			try
 			{
-				return classInstance.GetType().GetProperty(fieldName).GetValue(classInstance, null);				
+				return classInstance.GetType().GetProperty(propertyName).GetValue(classInstance, null);				
 			}
 			catch (Exception ex)
 			{
@@ -177,7 +177,7 @@ namespace SoapRemotingRedirector
 			if (log.IsDebugEnabled)
 				log.Debug("Processing message through receivers pipeline");			
 	
-			SoapReceiver r = null;
+			SoapReceiver soapReceiver = null;
 
 			if (SoapReceivers.Count > 0)
 			{
@@ -186,13 +186,13 @@ namespace SoapRemotingRedirector
 				object receiver = SoapReceivers.Receiver(_endpoint);
 
 				if (receiver is SoapReceiver)
-					r = receiver as SoapReceiver;
+					soapReceiver = receiver as SoapReceiver;
 				else if (receiver is Type)
-					r = Activator.CreateInstance(receiver as Type) as SoapReceiver;														
+					soapReceiver = Activator.CreateInstance(receiver as Type) as SoapReceiver;														
 			}
 
-			if (r != null)
-				r.ProcessMessage(message);
+			if (soapReceiver != null)
+				soapReceiver.ProcessMessage(message);
 			else
 				throw new Exception(string.Format(
 					"Missing a receiver for endpoint={0}", _endpoint.Address.Value));
