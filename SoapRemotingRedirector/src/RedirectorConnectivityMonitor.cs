@@ -182,11 +182,11 @@ namespace SoapRemotingRedirector
 											log.Debug("Sending I was disconnected mail.");
 
 										Mail mail = new Mail();
-										string msg2 = "I was for some reason unexpectedly disconnected from server. ";
-										msg2 += "Would you mind finding out why?\r\n";
-										msg2 += PackageLog.GetLog(true);
+										string mailBody = "I was for some reason unexpectedly disconnected from server. ";
+										mailBody += "Would you mind finding out why?\r\n";
+										mailBody += PackageLog.GetLog(true);
 
-										mail.SendMail(msg2);
+										mail.SendMail(mailBody);
 									}
 									catch(Exception ex)
 									{
