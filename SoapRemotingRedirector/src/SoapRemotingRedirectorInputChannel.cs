@@ -90,7 +90,7 @@ namespace SoapRemotingRedirector
 				_transport.CloseInputChannel(this);
 
 				if (log.IsDebugEnabled)
-					log.Debug(string.Format("[{0}].Close channel done. Endpoint={1}", _transport.UriScheme, ((OpenAttributeUriElement)_endpoint.Address).Value));
+					log.Debug(string.Format("[{0}].Close channel done. Endpoint={1}", _transport.UriScheme, _endpoint.Address.Value));
 			}
 		}
 
@@ -113,8 +113,8 @@ namespace SoapRemotingRedirector
 				// read by reflection from the target of the callback, so this needs a callback
 				// whose target has a Request property.
 				string messageId = GetRequestMessageID(callback);
-				DequeueResponseDelegate m = new DequeueResponseDelegate(DequeueResponse);
-				return m.BeginInvoke(
+				DequeueResponseDelegate dequeue = new DequeueResponseDelegate(DequeueResponse);
+				return dequeue.BeginInvoke(
 					timeout
 					,messageId
 					,callback
@@ -127,15 +127,15 @@ namespace SoapRemotingRedirector
 		// When input channel is used by SoapReceiver, the callback is what calls the soap receiver
 		private string GetRequestMessageID(AsyncCallback callback)
 		{
-			return ((OpenAttributeUriElement)(GetProperty(callback.Target, "Request") as SoapEnvelope).
-				Context.Addressing.MessageID).Value.ToString();
+			return (GetProperty(callback.Target, "Request") as SoapEnvelope).
+				Context.Addressing.MessageID.Value.ToString();
 		}
 
-		private static object GetProperty(object classInstance, string fieldName)
+		private static object GetProperty(object classInstance, string propertyName)
 		{
 			try
 			{
-				return classInstance.GetType().GetProperty(fieldName).GetValue(classInstance, null);				
+				return classInstance.GetType().GetProperty(propertyName).GetValue(classInstance, null);				
 			}
 			catch (Exception ex)
 			{
@@ -177,7 +177,7 @@ namespace SoapRemotingRedirector
 			if (log.IsDebugEnabled)
 				log.Debug("Processing message through receivers pipeline");			
 	
-			SoapReceiver r = null;
+			SoapReceiver soapReceiver = null;
 
 			if (SoapReceivers.Count > 0)
 			{
@@ -186,16 +186,16 @@ namespace SoapRemotingRedirector
 				object receiver = SoapReceivers.Receiver(_endpoint);
 
 				if (receiver is SoapReceiver)
-					r = receiver as SoapReceiver;
+					soapReceiver = receiver as SoapReceiver;
 				else if (receiver is Type)
-					r = Activator.CreateInstance(receiver as Type) as SoapReceiver;														
+					soapReceiver = Activator.CreateInstance(receiver as Type) as SoapReceiver;														
 			}
 
-			if (r != null)
-				r.ProcessMessage(message);
+			if (soapReceiver != null)
+				soapReceiver.ProcessMessage(message);
 			else
 				throw new Exception(string.Format(
-					"Missing a receiver for endpoint={0}", ((OpenAttributeUriElement)_endpoint.Address).Value));
+					"Missing a receiver for endpoint={0}", _endpoint.Address.Value));
 		}
 	}
 }
