@@ -67,8 +67,8 @@ namespace C5XALDataConnection
 			}
 			
 			// Build row
-			DataRow rows = null;
-			string[] tmp = null;
+			DataRow row = null;
+			string[] values = null;
 
 			#region Regex for handling data delimited with comma inside 
 			// Build regex for column data split on "columnSeperator" - handles
@@ -79,7 +79,7 @@ namespace C5XALDataConnection
 				new Regex(splitter, rgxOption);
 
 			// Regex to filter the enclosing '"'
-			Regex rgx2 =
+			Regex enclosingQuotesRgx =
 				new Regex(endpointPlingPair);
 			#endregion
 			
@@ -89,20 +89,20 @@ namespace C5XALDataConnection
 				while (reader.Peek() >= 0)
 				{
 					// Create new empty row
-					rows = table.NewRow();
+					row = table.NewRow();
 
 					// Then read the whole line
 					string outputLine = reader.ReadLine();
 
 					// Parse line into single values
-					tmp = rgx.Split(outputLine);
-					if (tmp.Length < numOfColumns)
+					values = rgx.Split(outputLine);
+					if (values.Length < numOfColumns)
 					{
 						// Try to just use comma as separator, if the contents
 						// does not contain the comma char itself
-						tmp = outputLine.Split(',');
+						values = outputLine.Split(',');
 					}
-					if (tmp.Length < numOfColumns)
+					if (values.Length < numOfColumns)
 					{
 						// Detected possible column content error
 
@@ -110,18 +110,18 @@ namespace C5XALDataConnection
 						// possible content error in file??
 						for (int index = 0; index < numOfColumns; index++)
 						{
-							if (index < tmp.Length)
+							if (index < values.Length)
 							{
-								string value = tmp[index];
-								if (rgx2.IsMatch(value))
+								string value = values[index];
+								if (enclosingQuotesRgx.IsMatch(value))
 								{
 									value = value.Substring(1, value.Length - 2);
 								}
-								rows[@"Col_" + index] = value.Replace(@"""""", @"""");
+								row[@"Col_" + index] = value.Replace(@"""""", @"""");
 							}
 							else
 							{
-								rows[@"Col_" + index] = @"0000";
+								row[@"Col_" + index] = @"0000";
 							}
 						}
 					}
@@ -130,15 +130,15 @@ namespace C5XALDataConnection
 						// File content ok, well at least number of columns are same
 						for (int index = 0; index < numOfColumns; index++)
 						{
-							string value = tmp[index];
-							if (rgx2.IsMatch(value))
+							string value = values[index];
+							if (enclosingQuotesRgx.IsMatch(value))
 							{
 								value = value.Substring(1, value.Length - 2);
 							}
-							rows[@"Col_" + index] = value.Replace(@"""""", @"""");
+							row[@"Col_" + index] = value.Replace(@"""""", @"""");
 						}
 					}
-					table.Rows.Add(rows);
+					table.Rows.Add(row);
 				}
 				reader.Close();
 			}
@@ -173,9 +173,8 @@ namespace C5XALDataConnection
 				RegexOptions.Singleline;
 			Regex rgx =
 				new Regex(@",(?=(?:[^\""]*\""[^\""]*\"")*(?![^\""]*\""))", rgxOption);
-			string inputText = outputLine;
-			string[] tmp = rgx.Split(inputText);
-			numOfColumns = tmp.Length;
+			string[] values = rgx.Split(outputLine);
+			numOfColumns = values.Length;
 
 			// Build columns
 			BuildColumns(table);
