@@ -308,7 +308,7 @@ namespace C5XALDataConnection
 				{
 					log.Info(@"Starting C5 Process");
 				}
-				Process c5Gui = Process.Start(c5StartInfo);
+				Process c5Process = Process.Start(c5StartInfo);
 				if (log.IsInfoEnabled)
 				{
 					log.Info(@"Process has been started and script is being executed.");
@@ -325,8 +325,8 @@ namespace C5XALDataConnection
 				DateTime timeStarted = DateTime.Now;
 
 				// Make sure to wait if not too much pause has been done between writings to the output file
-				c5Gui.WaitForExit(c5ExecutionTimeout);
-				while (! c5Gui.HasExited) 
+				c5Process.WaitForExit(c5ExecutionTimeout);
+				while (! c5Process.HasExited) 
 				{
 				    outputFileInfo.Refresh();
 
@@ -341,48 +341,48 @@ namespace C5XALDataConnection
 
 				    // Log the progress, in means of size @ bytes/s
 				    TimeSpan timeElapsed = DateTime.Now.Subtract(timeStarted);
-				    double bytesWritten = (double) outputFileInfo.Length /
+				    double bytesPerSecond = (double) outputFileInfo.Length /
 				                          (timeElapsed.TotalSeconds > 0.00001 ? timeElapsed.TotalSeconds : -1);
 				    if (log.IsInfoEnabled)
 				    {
-				        log.Info("Outputfile is being written at " + Math.Round(bytesWritten, 0).ToString() +
+				        log.Info("Outputfile is being written at " + Math.Round(bytesPerSecond, 0).ToString() +
 				                 " bytes/second" + " (average over the last " + timeElapsed.TotalSeconds + " seconds).");
 				    }
 				    
 				    // Continue to wait for the process for exit
-				    c5Gui.WaitForExit(c5ExecutionTimeout);
+				    c5Process.WaitForExit(c5ExecutionTimeout);
 				}
 				#endregion
 
                 // Process hasn't exited, something must have gone wrong here, as output file exits,
                 // however no data has been written for at least the execution timeout to the file
-				if (!c5Gui.HasExited) 
+				if (!c5Process.HasExited) 
 				{
-				    string ex = string.Empty;
+				    string errorText = string.Empty;
 
                     outputFileInfo.Refresh();
 				    if (outputFileInfo.Exists)
 				    {
-                        ex = "Timeout occured during C5 execution of XAL script...\r\n";
-                        ex += "Part of the output file was generated.\r\n";
-                        ex += "Try to tweak the timeout setting(c5ExcecutionTimeout) in config file, large c5 data file generation can be time consuming!";
+                        errorText = "Timeout occured during C5 execution of XAL script...\r\n";
+                        errorText += "Part of the output file was generated.\r\n";
+                        errorText += "Try to tweak the timeout setting(c5ExcecutionTimeout) in config file, large c5 data file generation can be time consuming!";
 				    }
 					else if(!outputFileInfo.Exists)
 					{
-                        ex = "Timeout occured during C5 execution of XAL script...\r\n";
-                        ex += "No output file was generated. This is probably due to a script error or\r\n";
-						ex += "this might be due to a long running data generation process \r\n";
-						ex += "Try to tweak the timeout setting and set the deleteOutputfile option in config to true, large c5 data file generation can be time consuming!";
+                        errorText = "Timeout occured during C5 execution of XAL script...\r\n";
+                        errorText += "No output file was generated. This is probably due to a script error or\r\n";
+						errorText += "this might be due to a long running data generation process \r\n";
+						errorText += "Try to tweak the timeout setting and set the deleteOutputfile option in config to true, large c5 data file generation can be time consuming!";
 					}
 					else
 					{
-                        ex = "An error occured during C5 execution of XAL script...\r\n";
-                        ex += "No output file was generated. C5 was unable to process script\r\n";
+                        errorText = "An error occured during C5 execution of XAL script...\r\n";
+                        errorText += "No output file was generated. C5 was unable to process script\r\n";
 					}
 					
 					if(log.IsErrorEnabled)
 					{
-						log.Error(ex);
+						log.Error(errorText);
 					}
 				    if (log.IsErrorEnabled)
 				    {
@@ -390,9 +390,9 @@ namespace C5XALDataConnection
 				    }
 
 				    // Kill process and wait for exit to happen
-				    c5Gui.Kill();
-				    c5Gui.WaitForExit();
-				    c5Gui.Close();
+				    c5Process.Kill();
+				    c5Process.WaitForExit();
+				    c5Process.Close();
 
 				    if (Process.GetProcessesByName(C5GUI).Length != 0 || 
 				        Process.GetProcessesByName(C5CONSOLE).Length != 0)
@@ -412,9 +412,9 @@ namespace C5XALDataConnection
 				            }
 				        }
 				    }
-				    throw new Exception(ex + "\r\nplease check log file for further information.");
+				    throw new Exception(errorText + "\r\nplease check log file for further information.");
 				}
-				c5Gui.Close();
+				c5Process.Close();
 				if (log.IsInfoEnabled)
 				{
 					log.Info(@"Exits C5 Process");
@@ -892,25 +892,25 @@ namespace C5XALDataConnection
 			}
 
 			// Check if C5 is already running
-			Process[] c5GuiTask = null;
+			Process[] c5Processes = null;
 			if (Process.GetProcessesByName(C5GUI).Length != 0)
 			{
-				c5GuiTask = Process.GetProcessesByName(C5GUI);
+				c5Processes = Process.GetProcessesByName(C5GUI);
 			}
 			if (Process.GetProcessesByName(C5CONSOLE).Length != 0)
 			{
-				c5GuiTask = (c5GuiTask ?? new Process[0]).Concat(Process.GetProcessesByName(C5CONSOLE)).ToArray();
+				c5Processes = (c5Processes ?? new Process[0]).Concat(Process.GetProcessesByName(C5CONSOLE)).ToArray();
 			}
-			if (c5GuiTask != null)
+			if (c5Processes != null)
 			{
-				for (int c5GuiIndex = 0; c5GuiIndex < c5GuiTask.GetLength(0); c5GuiIndex++)
+				for (int index = 0; index < c5Processes.GetLength(0); index++)
 				{
 					// Kill the processes
 					if (log.IsInfoEnabled)
 					{
-						log.Info(@"Running C5 process found with id: " + c5GuiTask[c5GuiIndex].Id + @" ,shutting down process");
+						log.Info(@"Running C5 process found with id: " + c5Processes[index].Id + @" ,shutting down process");
 					}
-					c5GuiTask[c5GuiIndex].Kill();
+					c5Processes[index].Kill();
 				}
 			}
 			if (log.IsInfoEnabled)
