@@ -341,7 +341,7 @@ namespace C5XALDataConnection
 
 				    // Log the progress, in means of size @ bytes/s
 				    TimeSpan timeElapsed = DateTime.Now.Subtract(timeStarted);
-				    double bytesPerSecond = (double) outputFileInfo.Length /
+				    double bytesPerSecond = outputFileInfo.Length /
 				                          (timeElapsed.TotalSeconds > 0.00001 ? timeElapsed.TotalSeconds : -1);
 				    if (log.IsInfoEnabled)
 				    {
@@ -645,14 +645,12 @@ namespace C5XALDataConnection
 				RegexOptions.IgnoreCase | RegexOptions.Multiline;
 			Regex rgx = 
 				new Regex(@"WRITE \"".+""", rgxOption);
-			string inputText = selectQuery;
 
             // First escape the backslashes in dir path
-            string pattern = @"WRITE """ + XALOutputDir.Replace(@"\", @"\\") + @"\\" + @"Output.txt""";
-            string replaceWith = pattern;
+            string replaceWith = @"WRITE """ + XALOutputDir.Replace(@"\", @"\\") + @"\\" + @"Output.txt""";
 			string editedSelectQuery = 
-				rgx.Replace(inputText, replaceWith);
-			if (rgx.Matches(inputText).Count == 0)
+				rgx.Replace(selectQuery, replaceWith);
+			if (rgx.Matches(selectQuery).Count == 0)
 			{
 				string err = @"Illegal script, no WRITE statement found in XAL-script. Unable to rewrite script";
 				if (log.IsErrorEnabled)
@@ -720,8 +718,7 @@ namespace C5XALDataConnection
 				RegexOptions.IgnoreCase | RegexOptions.Multiline;
 			Regex rgx =
 				new Regex(queryValidationStr.Replace("quot;", "\""), rgxOption);
-			string inputText = selectQuery;
-			MatchCollection matches = rgx.Matches(inputText);
+			MatchCollection matches = rgx.Matches(selectQuery);
 			bool commandFoundErr = false;
 			for (int index = 0; index != matches.Count; index++)
 			{
