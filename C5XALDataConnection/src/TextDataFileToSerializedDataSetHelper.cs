@@ -12,12 +12,12 @@ namespace C5XALDataConnection
 	{
 		/// <summary>
 		/// Parses textFile with TableHelper, splitting columns on splitter and stripping the
-		/// enclosing quotes that pling matches, and serializes the result into serializedFile.
+		/// enclosing quotes that endpointPlingPair matches, and serializes the result into serializedFile.
 		/// </summary>
-		public void Convert(string textFile, string serializedFile, string splitter, string pling)
+		public void Convert(string textFile, string serializedFile, string splitter, string endpointPlingPair)
 		{
 			DataSet dataSet = new DataSet(C5XALConnection.DATASETNAME);
-			dataSet.Tables.Add(new TableHelper(textFile, C5XALConnection.TABLENAME, splitter, pling).Table);
+			dataSet.Tables.Add(new TableHelper(textFile, C5XALConnection.TABLENAME, splitter, endpointPlingPair).Table);
 			new FastDataSetSerializer().FastSerializeDataSet(dataSet, serializedFile);
 		}
 	}
