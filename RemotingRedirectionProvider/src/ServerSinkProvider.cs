@@ -90,8 +90,7 @@ namespace RemotingRedirectionProvider
 
         public static bool CanPingSelf(int timeoutInSeconds)
         {
-			object syncRoot = _isConnectedSyncroot;
-			Monitor.Enter(syncRoot);
+			Monitor.Enter(_isConnectedSyncroot);
 			try
 			{
 				PingDelegate pingDelegate = delegate()
@@ -126,14 +125,13 @@ namespace RemotingRedirectionProvider
 			}
 			finally
 			{
-				Monitor.Exit(syncRoot);
+				Monitor.Exit(_isConnectedSyncroot);
 			}
         }
 
         public static bool CanRefreshRequestListeners(int timeoutInSeconds)
         {
-			object syncRoot = _isConnectedSyncroot;
-			Monitor.Enter(syncRoot);
+			Monitor.Enter(_isConnectedSyncroot);
 			try
 			{
 				RefreshRequestListernes refreshRequestListernes = delegate()
@@ -164,7 +162,7 @@ namespace RemotingRedirectionProvider
 			}
 			finally
 			{
-				Monitor.Exit(syncRoot);
+				Monitor.Exit(_isConnectedSyncroot);
 			}
         }
 
@@ -359,8 +357,7 @@ namespace RemotingRedirectionProvider
 						if (log.IsDebugEnabled) log.Debug("Listener is trying to (re)establishing connection to redirection server..");
 					}
 
-					object syncRoot = _contactServerSyncroot;
-					Monitor.Enter(syncRoot);
+					Monitor.Enter(_contactServerSyncroot);
 					try
 					{
 						while (true)
@@ -384,7 +381,7 @@ namespace RemotingRedirectionProvider
 					}
 					finally
 					{
-						Monitor.Exit(syncRoot);
+						Monitor.Exit(_contactServerSyncroot);
 					}
 
 					if (isWaitForPingRequest)
