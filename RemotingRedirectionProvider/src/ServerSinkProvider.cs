@@ -205,19 +205,19 @@ namespace RemotingRedirectionProvider
 					_lastErrorCode = se.ErrorCode;
 					switch (se.ErrorCode)
 					{
-						case 10051:
+						case (int)SocketError.NetworkUnreachable:
 							failCause = "Network is unreachable: No known route to remote host (" + _redirectorUrl + ") after " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 10060:
+						case (int)SocketError.TimedOut:
 							failCause = "Connection timed out: Remote host (" + _redirectorUrl + ") failed to respond in " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 10061:
+						case (int)SocketError.ConnectionRefused:
 							failCause = "Connection refused: Remote host (" + _redirectorUrl + ") refused connection in " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 10065:
+						case (int)SocketError.HostUnreachable:
 							failCause = "No route to host or no network. Remote host: " + _redirectorUrl + " Failtime: " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 11001:
+						case (int)SocketError.HostNotFound:
 							failCause = "Host not found - (in dns lookup) or dns offline. (Unknown) hostname: " + _redirectorUrl + " Failtime: " + failSpan.TotalSeconds + " seconds.";
 							break;
 						default:
