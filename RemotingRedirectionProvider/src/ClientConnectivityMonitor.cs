@@ -184,7 +184,7 @@ namespace RemotingRedirectionProvider
 				} 
 				lock(_monitorlock)
 				{
-					if(_isMonitoring) Monitor.Wait(_monitorlock,TimeSpan.FromSeconds((double)_monitorInterval));
+					if(_isMonitoring) Monitor.Wait(_monitorlock,TimeSpan.FromSeconds(_monitorInterval));
 				}
 			} 
 		} 

@@ -58,7 +58,7 @@ namespace RemotingRedirectionProvider
             store["ReachabilityData_RedirectorUrl"] = this._redirectorUrl;
 
             if (!string.IsNullOrEmpty(this._remoteClientId))
-                store["ReachabilityData_UniqueClientId"] = this._remoteClientId.ToString();           
+                store["ReachabilityData_UniqueClientId"] = this._remoteClientId;           
         }
 
         /// <summary>
