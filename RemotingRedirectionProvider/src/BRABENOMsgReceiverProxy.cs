@@ -123,21 +123,17 @@ namespace RemotingRedirectionProvider
 					return null;
 				} 
 
-				BaseTransportHeaders incomingHeaders = rsWrapper._responseHeaders;  
 				byte[] buffer = rsWrapper._responseStream;
 
 				MemoryStream responseStream = new MemoryStream();
 				responseStream.Write(buffer,0,buffer.Length);
 				responseStream.Position=0;
 
-				IMessage returnMessage = RemotingHelper.DeserializeBinaryResponseMessage(responseStream,msg as IMethodCallMessage,false);
- 
-				return returnMessage;
+				return RemotingHelper.DeserializeBinaryResponseMessage(responseStream,msg as IMethodCallMessage,false);
 			}
 			catch(Exception e)
 			{
-				ReturnMessage rm = new ReturnMessage(e, msg as IMethodCallMessage);
-				return rm;
+				return new ReturnMessage(e, msg as IMethodCallMessage);
 			}
 		} 
 	}

@@ -105,9 +105,7 @@ namespace RemotingRedirectionProvider
                 return null;
             }
 
-            IMonitor proxy = (IMonitor)new MonitorProxy(typeof(IMonitor), "/Monitor.rem", monitorClient).GetTransparentProxy();
-
-            return proxy;
+            return (IMonitor)new MonitorProxy(typeof(IMonitor), "/Monitor.rem", monitorClient).GetTransparentProxy();
         }
 
         public bool PingMonitor(string monitorId, int pingTimeout)

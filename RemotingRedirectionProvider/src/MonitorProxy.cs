@@ -94,7 +94,6 @@ namespace RemotingRedirectionProvider
                 return null;
             }
 
-            BaseTransportHeaders responseHeaders = responseWrapper._responseHeaders as BaseTransportHeaders;
             byte[] responseBytes = responseWrapper._responseStream;
 
             MemoryStream responseStream = new MemoryStream();
