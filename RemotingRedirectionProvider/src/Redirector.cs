@@ -260,8 +260,7 @@ namespace RemotingRedirectionProvider
                 var start = DateTime.Now;
                 try
                 {
-                    var result = proxy.Ping();
-                    return result;
+                    return proxy.Ping();
                 }
                 catch (System.Net.Sockets.SocketException sockEx)
                 {
@@ -276,8 +275,8 @@ namespace RemotingRedirectionProvider
                 return false;
             });
 
-            var del2 = new FireAndForgetDelegateWrapper();
-            var asyncresult = del2.Invoke(del, null);
+            var invoker = new FireAndForgetDelegateWrapper();
+            var asyncresult = invoker.Invoke(del, null);
 
             asyncresult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(timeoutInSeconds), false);
             if (!asyncresult.IsCompleted)
@@ -286,20 +285,20 @@ namespace RemotingRedirectionProvider
             }
             else
             {
-                if (del2.Result != null && del2.Result is Exception)
+                if (invoker.Result != null && invoker.Result is Exception)
                 {
-                    if (del2.Result is TimeoutException) // A TimeoutException maybe returned here meaning that ping on remote client timed out.
+                    if (invoker.Result is TimeoutException) // A TimeoutException maybe returned here meaning that ping on remote client timed out.
                     {
                         return false;
                     }
                     else
                     {
-                        throw (Exception)del2.Result;
+                        throw (Exception)invoker.Result;
                     }
                 }
                 else
                 {
-                    return (bool)del2.Result;
+                    return (bool)invoker.Result;
                 }
             }
         }
