@@ -90,8 +90,7 @@ namespace RemotingRedirectionProvider
 
         public static bool CanPingSelf(int timeoutInSeconds)
         {
-			object syncRoot = _isConnectedSyncroot;
-			Monitor.Enter(syncRoot);
+			Monitor.Enter(_isConnectedSyncroot);
 			try
 			{
 				PingDelegate pingDelegate = delegate()
@@ -126,14 +125,13 @@ namespace RemotingRedirectionProvider
 			}
 			finally
 			{
-				Monitor.Exit(syncRoot);
+				Monitor.Exit(_isConnectedSyncroot);
 			}
         }
 
         public static bool CanRefreshRequestListeners(int timeoutInSeconds)
         {
-			object syncRoot = _isConnectedSyncroot;
-			Monitor.Enter(syncRoot);
+			Monitor.Enter(_isConnectedSyncroot);
 			try
 			{
 				RefreshRequestListernes refreshRequestListernes = delegate()
@@ -164,7 +162,7 @@ namespace RemotingRedirectionProvider
 			}
 			finally
 			{
-				Monitor.Exit(syncRoot);
+				Monitor.Exit(_isConnectedSyncroot);
 			}
         }
 
@@ -207,19 +205,19 @@ namespace RemotingRedirectionProvider
 					_lastErrorCode = se.ErrorCode;
 					switch (se.ErrorCode)
 					{
-						case 10051:
+						case (int)SocketError.NetworkUnreachable:
 							failCause = "Network is unreachable: No known route to remote host (" + _redirectorUrl + ") after " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 10060:
+						case (int)SocketError.TimedOut:
 							failCause = "Connection timed out: Remote host (" + _redirectorUrl + ") failed to respond in " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 10061:
+						case (int)SocketError.ConnectionRefused:
 							failCause = "Connection refused: Remote host (" + _redirectorUrl + ") refused connection in " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 10065:
+						case (int)SocketError.HostUnreachable:
 							failCause = "No route to host or no network. Remote host: " + _redirectorUrl + " Failtime: " + failSpan.TotalSeconds + " seconds.";
 							break;
-						case 11001:
+						case (int)SocketError.HostNotFound:
 							failCause = "Host not found - (in dns lookup) or dns offline. (Unknown) hostname: " + _redirectorUrl + " Failtime: " + failSpan.TotalSeconds + " seconds.";
 							break;
 						default:
@@ -359,8 +357,7 @@ namespace RemotingRedirectionProvider
 						if (log.IsDebugEnabled) log.Debug("Listener is trying to (re)establishing connection to redirection server..");
 					}
 
-					object syncRoot = _contactServerSyncroot;
-					Monitor.Enter(syncRoot);
+					Monitor.Enter(_contactServerSyncroot);
 					try
 					{
 						while (true)
@@ -384,7 +381,7 @@ namespace RemotingRedirectionProvider
 					}
 					finally
 					{
-						Monitor.Exit(syncRoot);
+						Monitor.Exit(_contactServerSyncroot);
 					}
 
 					if (isWaitForPingRequest)
