@@ -37,9 +37,9 @@ namespace DataQueryService {
                 // Throws when the section is missing, so the RunAs, QueryDataPath and
                 // UpdateFilesDirectory values rely on it being present.
                 NameValueCollection settings = GetConfigSection("DataQueryService/Settings");
-                runsAs = settings["RunAs"] as string;
-                queryDataPath = settings["QueryDataPath"] as string;
-                updateFilesDirectory = settings["UpdateFilesDirectory"] as string;
+                runsAs = settings["RunAs"];
+                queryDataPath = settings["QueryDataPath"];
+                updateFilesDirectory = settings["UpdateFilesDirectory"];
 
                 // Endpoints are read using the ConfigHelper from the
                 // service application settings node in the configuration file.
