@@ -28,8 +28,7 @@ namespace DataQueryService {
         // This call is required by the Designer.
         InitializeComponent();
 
-         ServiceInstaller dqsi = DataQueryServiceInstaller;
-         dqsi.DisplayName = dqsi.DisplayName + " " + _version;
+         DataQueryServiceInstaller.DisplayName = DataQueryServiceInstaller.DisplayName + " " + _version;
          // The service name carries the version, so versions that differ in major or minor can be
          // installed side by side.
          DataQueryServiceInstaller.ServiceName += _version;
