@@ -127,16 +127,16 @@ namespace DataQueryService {
                 targetDir = targetDirInfo.DirectoryName;
             }
 
-            EconomicSystemIntegrationSelecterDialog sqd = null;
+            EconomicSystemIntegrationSelecterDialog systemDialog = null;
             try {
-                sqd = new EconomicSystemIntegrationSelecterDialog();
+                systemDialog = new EconomicSystemIntegrationSelecterDialog();
                 
-                sqd.startShowDialogInSingleThreadedApartment();
+                systemDialog.startShowDialogInSingleThreadedApartment();
             } catch (Exception ex) {
                 System.Diagnostics.EventLog.WriteEntry("DataQueryService", "EconomicSystemIntegrationSelecterDialog: " + ex.ToString(), EventLogEntryType.Error);
                 throw;
             }
-            if (sqd != null && sqd.AbortInstall) {
+            if (systemDialog != null && systemDialog.AbortInstall) {
                 throw new System.Configuration.Install.InstallException("Installationen er afbrudt af bruger: " + "Installation aborted by user");
             }
 
@@ -145,10 +145,10 @@ namespace DataQueryService {
                 cm = new XmlConfigManipulator(targetDir);
                 // The C5 access settings are written only when the selection matches this exact
                 // string.
-                if (sqd.SelectedEconomicSystem.Equals("Dynamics C5 Native Database, Microsoft XAL Native Database")) {
-                    cm.SetC5AccessSetttings(sqd.Filename, sqd.Installdir, sqd.DatabaseName);
-                    if (sqd.UseNetworkshare) {
-                        cm.SetC5NetworkSettings(sqd.NetworkshareName);
+                if (systemDialog.SelectedEconomicSystem.Equals("Dynamics C5 Native Database, Microsoft XAL Native Database")) {
+                    cm.SetC5AccessSetttings(systemDialog.Filename, systemDialog.Installdir, systemDialog.DatabaseName);
+                    if (systemDialog.UseNetworkshare) {
+                        cm.SetC5NetworkSettings(systemDialog.NetworkshareName);
                     }
                 }
             } catch (Exception ex) {
