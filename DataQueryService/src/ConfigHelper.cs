@@ -63,30 +63,30 @@ namespace DataQueryService {
         public XmlNode GetNodeFromConfig(string xpathExpression) {
             // A missing node throws instead of returning null, so callers never need to check for
             // null.
-            XmlNode service = _config.SelectSingleNode(xpathExpression);
+            XmlNode node = _config.SelectSingleNode(xpathExpression);
 
-            if (service == null) {
+            if (node == null) {
                 throw new ConfigurationErrorsException(
                     string.Format("Error retrivening node from config via xpath expression \"{0}\"",
                     xpathExpression));
             }
 
-            return service;
+            return node;
         }
         
         /// <summary>
         /// This overload works on any supplied document and ignores the loaded one.
         /// </summary>
         public XmlNode GetNodeFromConfig(XmlDocument config,string xpathExpression) {
-            XmlNode service = config.SelectSingleNode(xpathExpression);
+            XmlNode node = config.SelectSingleNode(xpathExpression);
 
-            if (service == null) {
+            if (node == null) {
                 throw new ConfigurationErrorsException(
                     string.Format("Error retrivening node from config via xpath expression \"{0}\"",
                     xpathExpression));
             }
 
-            return service;
+            return node;
         }
 
         /// <summary>
