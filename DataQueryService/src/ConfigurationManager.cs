@@ -260,13 +260,13 @@ namespace DataQueryService {
             }
 
             if (settings == null) {
-                string exception = "Error reading Config Section: " + configSection;
+                string message = "Error reading Config Section: " + configSection;
                 if (log.IsErrorEnabled) {
-                    log.Error("Throwing Exception: " + exception);
+                    log.Error("Throwing Exception: " + message);
                 }
                 // A missing section returns null rather than throwing, so it is turned into an
                 // exception here.
-                throw new Exception(exception);
+                throw new Exception(message);
             }
 
             return settings;
