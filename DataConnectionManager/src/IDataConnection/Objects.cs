@@ -86,8 +86,7 @@ namespace DataConnectionManager.IDataConnection
 			// quotes.
 			validationStr=validationStr.Replace("quot;","\"");
 			Regex rx = new Regex (validationStr, options);
-			string query = selectQuery;
-			if (rx.Matches (query).Count > 0) {
+			if (rx.Matches (selectQuery).Count > 0) {
 				if (log.IsDebugEnabled) {
 					log.Debug ("Query validated successfully!");
 				}
