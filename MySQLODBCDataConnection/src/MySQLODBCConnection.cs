@@ -370,17 +370,14 @@ namespace MySQLODBCDataConnection
 
             RegexOptions options = RegexOptions.IgnoreCase | RegexOptions.Multiline;
 
-            var regex = _queryValidationStr;
-
-            if (string.IsNullOrEmpty(regex))
+            if (string.IsNullOrEmpty(_queryValidationStr))
             {
                 throw new NullReferenceException("validation string");
             }
 
-            Regex re = new Regex(regex.Replace("quot;", "\""), options);
+            Regex re = new Regex(_queryValidationStr.Replace("quot;", "\""), options);
 
-            var query = selectQuery;
-            if (re.Matches(query).Count > 0)
+            if (re.Matches(selectQuery).Count > 0)
             {
                 if (log.IsInfoEnabled)
                 {
