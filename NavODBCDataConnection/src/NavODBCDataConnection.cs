@@ -456,15 +456,13 @@ namespace NavODBCDataConnection
 
             //Regex for checking select querys
             RegexOptions options = RegexOptions.IgnoreCase | RegexOptions.Multiline;
-            string blub = _queryValidationStr;
 
-            if (string.IsNullOrEmpty(blub))
+            if (string.IsNullOrEmpty(_queryValidationStr))
                 throw new NullReferenceException("validation string");
 
-            Regex blabla123 = new Regex(blub.Replace("quot;", "\""), options);
+            Regex regex = new Regex(_queryValidationStr.Replace("quot;", "\""), options);
 
-            string t1 = selectQuery;
-            if (blabla123.Matches(t1).Count > 0)
+            if (regex.Matches(selectQuery).Count > 0)
             {
                 if (log.IsInfoEnabled)
                     log.Info("Query validated successfully!");
