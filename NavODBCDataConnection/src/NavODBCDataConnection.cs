@@ -164,7 +164,7 @@ namespace NavODBCDataConnection
                 //iterate over result rows
                 string value = null;
                 bool isnull = false;
-                Type wtype = null; ;
+                Type fieldType = null;
                 bool resolved = false;
                 bool supported = false;
                 int fc = 0;
@@ -228,7 +228,7 @@ namespace NavODBCDataConnection
                         resolved = true;
                         try
                         {
-                            wtype = myReader.GetFieldType(fc - 1);
+                            fieldType = myReader.GetFieldType(fc - 1);
                         }
                         catch (Exception)
                         {
@@ -238,49 +238,49 @@ namespace NavODBCDataConnection
                             continue;
 
                         supported = false;
-                        if (wtype.ToString() == "System.String")
+                        if (fieldType.ToString() == "System.String")
                         {
                             supported = true;
                             value = myReader.GetString(fc - 1).Replace("\"", "").TrimEnd();//we have to remove trailing whitespace(CHAR field mostly)
                         }
 
-                        if (wtype.ToString() == "System.Int16")
+                        if (fieldType.ToString() == "System.Int16")
                         {
                             supported = true;
                             value = myReader.GetInt16(fc - 1).ToString(ci);
                         }
-                        if (wtype.ToString() == "System.Int32")
+                        if (fieldType.ToString() == "System.Int32")
                         {
                             supported = true;
                             value = myReader.GetInt32(fc - 1).ToString(ci);
                         }
-                        if (wtype.ToString() == "System.Int64")
+                        if (fieldType.ToString() == "System.Int64")
                         {
                             supported = true;
                             value = myReader.GetInt64(fc - 1).ToString(ci);
                         }
 
-                        if (wtype.ToString() == "System.DateTime")
+                        if (fieldType.ToString() == "System.DateTime")
                         {
                             supported = true;
                             value = myReader.GetDate(fc - 1).ToString(ci);
                         }
-                        if (wtype.ToString() == "System.Double")
+                        if (fieldType.ToString() == "System.Double")
                         {
                             supported = true;
                             value = myReader.GetDouble(fc - 1).ToString(ci);
                         }
-                        if (wtype.ToString() == "System.Single")
+                        if (fieldType.ToString() == "System.Single")
                         {
                             supported = true;
                             value = myReader.GetFloat(fc - 1).ToString(ci);
                         }
-                        if (wtype.ToString() == "System.Decimal")
+                        if (fieldType.ToString() == "System.Decimal")
                         {
                             supported = true;
                             value = myReader.GetDecimal(fc - 1).ToString(ci);
                         }
-                        if (wtype.ToString() == "System.Boolean")
+                        if (fieldType.ToString() == "System.Boolean")
                         {
                             supported = true;
                             value = myReader.GetBoolean(fc - 1).ToString(ci);
@@ -292,7 +292,7 @@ namespace NavODBCDataConnection
                         }
                         else
                         {
-                            dr[fc - 1] = wtype.ToString();
+                            dr[fc - 1] = fieldType.ToString();
                         }
                     }
                     /***************/
@@ -348,12 +348,12 @@ namespace NavODBCDataConnection
                 if (log.IsErrorEnabled)
                 {
                     log.Error("An error occurred during query execution: ", ex);
-                    Exception tml = ex;
+                    Exception current = ex;
 
-                    while (tml.InnerException != null)
+                    while (current.InnerException != null)
                     {
-                        tml = tml.InnerException;
-                        log.Error(tml.ToString());
+                        current = current.InnerException;
+                        log.Error(current.ToString());
                     }
                 }
 
