@@ -138,11 +138,11 @@ namespace ODBCDataConnection
                 {
                     this.log.Info("Creating and opening ODBC connection with string: " + MaskConnectionString(connectionString));
                 }
-                using (OdbcConnection ODBCConnection = new OdbcConnection(connectionString))
+                using (OdbcConnection connection = new OdbcConnection(connectionString))
                 {
                     try
                     {
-                        ODBCConnection.Open();
+                        connection.Open();
                     }
                     catch (OdbcException ex)
                     {
@@ -153,8 +153,8 @@ namespace ODBCDataConnection
                         throw;
                     }
 
-                    OdbcCommand ODBCCommand = new OdbcCommand(selectQuery, ODBCConnection);
-                    ODBCCommand.CommandTimeout = this.executeTimeoutSeconds;
+                    OdbcCommand command = new OdbcCommand(selectQuery, connection);
+                    command.CommandTimeout = this.executeTimeoutSeconds;
                     CultureInfo culture;
                     if(String.IsNullOrEmpty(this._culturestring))
                     {
@@ -176,7 +176,7 @@ namespace ODBCDataConnection
                     {
                         this.log.Info("ExecuteReader(). Timeout in seconds: " + this.executeTimeoutSeconds);
                     }
-                    OdbcDataReader myReader = ODBCCommand.ExecuteReader();
+                    OdbcDataReader myReader = command.ExecuteReader();
                     if (myReader == null)
                     {
                         throw new Exception("ExecuteReader failed to create OdbcDataReader in " + this.executeTimeoutSeconds + " seconds");
