@@ -133,7 +133,7 @@ namespace BRABENOAdmin
                 if (!_serviceMonitorCanRun || _brabenoController == null)
                 {
                     InfoBoxLogger.Instance.Log("Servicenavn ikke fundet i registreringsdatabase.");
-                    return false; ;
+                    return false;
                 }
                 _brabenoController.Refresh();
                 if (_brabenoController.Status == ServiceControllerStatus.Stopped)
@@ -259,7 +259,7 @@ namespace BRABENOAdmin
                 if (!_serviceMonitorCanRun || _brabenoController == null)
                 {
                     InfoBoxLogger.Instance.Log("Servicenavn ikke fundet i registreringsdatabase.");
-                    return false; ;
+                    return false;
                 }
                 // The status is read without Refresh, so it reflects the last refresh by this or
                 // the monitor thread.
@@ -309,7 +309,7 @@ namespace BRABENOAdmin
                     if (res.IsCompleted && !this.ProcessExists("DataQueryService"))
                     {
                         wfs.EndInvoke(res);
-                        break; ;
+                        break;
                     }
                     if (_breakStartWait)
                     {
