@@ -97,8 +97,7 @@ namespace BRABENOAdmin
         /// </summary>
         public static void StartServiceMonitor()
         {
-            FireAndForgetDelegateWrapper fadw = new FireAndForgetDelegateWrapper();
-            fadw.Invoke(new ServiceMonitorInvoker(ServiceMonitor), new object[0]);
+            new FireAndForgetDelegateWrapper().Invoke(new ServiceMonitorInvoker(ServiceMonitor), new object[0]);
         }
 
         private static void ServiceMonitor()
@@ -227,7 +226,7 @@ namespace BRABENOAdmin
                     proc.Kill();
                     // Waits per process, so with several processes the total wait can be a
                     // multiple of the configured limit.
-                    proc.WaitForExit(Convert.ToInt32((TimeSpan.FromSeconds(this._stopProcessWaitTimeoutInSec).TotalMilliseconds)));
+                    proc.WaitForExit(Convert.ToInt32(TimeSpan.FromSeconds(this._stopProcessWaitTimeoutInSec).TotalMilliseconds));
                     InfoBoxLogger.Instance.LogNoNewline(" .. er afsluttet..");
                     InfoBoxLogger.Instance.Log("");
                 }
@@ -282,7 +281,7 @@ namespace BRABENOAdmin
                 catch (InvalidOperationException e)
                 {
                     InfoBoxLogger.Instance.Log("DataQueryServicen kan ikke startes..\r\n" + e.Message +
-                        ((e.InnerException != null) ? ("\r\n" + e.InnerException.Message.ToString()) : ""));
+                        ((e.InnerException != null) ? ("\r\n" + e.InnerException.Message) : ""));
                     return false;
                 }
 
