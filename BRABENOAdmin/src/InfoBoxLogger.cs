@@ -85,8 +85,8 @@ namespace BRABENOAdmin
             {
                 if (txtBox.InvokeRequired)
                 {
-                    MethodInvoker d = () => { txtBox.Clear(); };
-                    txtBox.Invoke(d);
+                    MethodInvoker delClearInfoBox = () => { txtBox.Clear(); };
+                    txtBox.Invoke(delClearInfoBox);
                 }
                 else
                 {
