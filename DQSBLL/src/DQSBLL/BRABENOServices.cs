@@ -181,7 +181,6 @@ namespace DQSBLL
         {
             Process pr = Process.GetCurrentProcess();
             string procId = pr.Id.ToString();
-            string procName = pr.ProcessName;
             string procPath = System.AppDomain.CurrentDomain.BaseDirectory;
             string arguments = "-C " + command + " -A " + applicationType + " -P " + procId + " -N " + QuoteArgument(servicename) + " -D " + delay;
             Process.Start(Path.Combine(procPath, "ApplicationMaintainer"), arguments);
@@ -194,7 +193,6 @@ namespace DQSBLL
         {
             Process pr = Process.GetCurrentProcess();
             string procId = pr.Id.ToString();
-            string procName = pr.ProcessName;
             string procPath = System.AppDomain.CurrentDomain.BaseDirectory;
             string arguments = "-C " + command + " -A " + applicationType + " -P " + procId + " -N " + QuoteArgument(servicename) + " -D " + delay + " -U " + QuoteArgument(updateFilesDirectory);
             Process.Start(Path.Combine(procPath, "ApplicationMaintainer"), arguments);
