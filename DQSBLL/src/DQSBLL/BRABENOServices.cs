@@ -203,9 +203,9 @@ namespace DQSBLL
         /// </summary>
         private static string QuoteArgument(string value)
         {
-            string text = (value ?? string.Empty).Replace("\"", string.Empty);
-            int trailingBackslashes = text.Length - text.TrimEnd('\\').Length;
-            return "\"" + text + new string('\\', trailingBackslashes) + "\"";
+            string unquoted = (value ?? string.Empty).Replace("\"", string.Empty);
+            int trailingBackslashes = unquoted.Length - unquoted.TrimEnd('\\').Length;
+            return "\"" + unquoted + new string('\\', trailingBackslashes) + "\"";
         }
 
         #endregion File operations
@@ -450,14 +450,14 @@ namespace DQSBLL
                 //Go through all appenders in log
                 foreach (log4net.Appender.IAppender appender in logger.Parent.Appenders)
                 {
-                    log4net.Appender.AppenderSkeleton _appender = (log4net.Appender.AppenderSkeleton)appender;
+                    log4net.Appender.AppenderSkeleton appenderSkeleton = (log4net.Appender.AppenderSkeleton)appender;
                     //Find FileAppenders
                     log4net.Appender.FileAppender fileAppender = null;
                     string loggingFile = null;
-                    if (_appender is log4net.Appender.FileAppender)
+                    if (appenderSkeleton is log4net.Appender.FileAppender)
                     {
                         //Get filname
-                        fileAppender = _appender as log4net.Appender.FileAppender;
+                        fileAppender = appenderSkeleton as log4net.Appender.FileAppender;
                         loggingFile = fileAppender.File;
                         //Close the appender itself before "deleting" logging file
                         InvokeInstanceMethod(fileAppender, "CloseFile", new object[] { });
@@ -525,7 +525,7 @@ namespace DQSBLL
         {
             StringBuilder stringBuilder = new StringBuilder();
             FileInfo logfile = null;
-            string logFileName = string.Empty;
+            string logContent = string.Empty;
             string basePath = AppDomain.CurrentDomain.BaseDirectory;
             try
             {
@@ -549,8 +549,8 @@ namespace DQSBLL
                         }
                         if (logfile.Exists)
                         {//read the logfile and put it in front of the collected logs
-                            logFileName = GetServiceLog(logfile.FullName);
-                            stringBuilder.Insert(0, logFileName);
+                            logContent = GetServiceLog(logfile.FullName);
+                            stringBuilder.Insert(0, logContent);
                             stringBuilder.Insert(0, "********************************** ****************************************\n");
                             stringBuilder.Insert(0, string.Format("********************************LOG {0}***********************************", i));
                             stringBuilder.Insert(0, "*********************************** ***************************************");
@@ -680,11 +680,11 @@ namespace DQSBLL
                         log.Info("Bytes read: " + bytesRead);
                     if (bytesRead != fileInfoObj.bufferSize)
                     { //less data read than requested, this is the last chunk
-                        byte[] temp = new byte[bytesRead];
-                        Array.Copy(buffer, temp, bytesRead);
+                        byte[] lastChunk = new byte[bytesRead];
+                        Array.Copy(buffer, lastChunk, bytesRead);
                         if (log.IsInfoEnabled)
                             log.Info("*********Chunk based client download done*********");
-                        return temp;
+                        return lastChunk;
                     }
 
                     if (log.IsInfoEnabled)
@@ -722,10 +722,10 @@ namespace DQSBLL
 
         public string CheckFileHash(string FileName, string queryDataPath)
         {
-            string fileName = GetPathInsideBaseDirectory(queryDataPath, FileName);
+            string filepath = GetPathInsideBaseDirectory(queryDataPath, FileName);
             MD5CryptoServiceProvider cryptoProvider = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] buffer;
-            using (FileStream filestream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096))
+            using (FileStream filestream = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096))
             {
                 buffer = cryptoProvider.ComputeHash(filestream);
             }
