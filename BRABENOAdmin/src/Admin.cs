@@ -97,8 +97,7 @@ namespace BRABENOAdmin
         /// </summary>
         public static void StartServiceMonitor()
         {
-            FireAndForgetDelegateWrapper fadw = new FireAndForgetDelegateWrapper();
-            fadw.Invoke(new ServiceMonitorInvoker(ServiceMonitor), new object[0]);
+            new FireAndForgetDelegateWrapper().Invoke(new ServiceMonitorInvoker(ServiceMonitor), new object[0]);
         }
 
         private static void ServiceMonitor()
@@ -133,7 +132,7 @@ namespace BRABENOAdmin
                 if (!_serviceMonitorCanRun || _brabenoController == null)
                 {
                     InfoBoxLogger.Instance.Log("Servicenavn ikke fundet i registreringsdatabase.");
-                    return false; ;
+                    return false;
                 }
                 _brabenoController.Refresh();
                 if (_brabenoController.Status == ServiceControllerStatus.Stopped)
@@ -227,7 +226,7 @@ namespace BRABENOAdmin
                     proc.Kill();
                     // Waits per process, so with several processes the total wait can be a
                     // multiple of the configured limit.
-                    proc.WaitForExit(Convert.ToInt32((TimeSpan.FromSeconds(this._stopProcessWaitTimeoutInSec).TotalMilliseconds)));
+                    proc.WaitForExit(Convert.ToInt32(TimeSpan.FromSeconds(this._stopProcessWaitTimeoutInSec).TotalMilliseconds));
                     InfoBoxLogger.Instance.LogNoNewline(" .. er afsluttet..");
                     InfoBoxLogger.Instance.Log("");
                 }
@@ -259,7 +258,7 @@ namespace BRABENOAdmin
                 if (!_serviceMonitorCanRun || _brabenoController == null)
                 {
                     InfoBoxLogger.Instance.Log("Servicenavn ikke fundet i registreringsdatabase.");
-                    return false; ;
+                    return false;
                 }
                 // The status is read without Refresh, so it reflects the last refresh by this or
                 // the monitor thread.
@@ -282,7 +281,7 @@ namespace BRABENOAdmin
                 catch (InvalidOperationException e)
                 {
                     InfoBoxLogger.Instance.Log("DataQueryServicen kan ikke startes..\r\n" + e.Message +
-                        ((e.InnerException != null) ? ("\r\n" + e.InnerException.Message.ToString()) : ""));
+                        ((e.InnerException != null) ? ("\r\n" + e.InnerException.Message) : ""));
                     return false;
                 }
 
@@ -309,7 +308,7 @@ namespace BRABENOAdmin
                     if (res.IsCompleted && !this.ProcessExists("DataQueryService"))
                     {
                         wfs.EndInvoke(res);
-                        break; ;
+                        break;
                     }
                     if (_breakStartWait)
                     {
